@@ -1,0 +1,294 @@
+using System.Runtime.Versioning;
+using Autofac;
+using Oblatix.CyveTor.Server.LeaveOfAbsence;
+using Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.CyveTor.Server.Logs;
+using Oblatix.CyveTor.Server.Notifications;
+using Oblatix.CyveTor.Server.Notifications.CategorizationEvents;
+using Oblatix.CyveTor.Server.Plugins.TagCombinationsStore;
+using Oblatix.CyveTor.Server.Screenshots;
+using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Server.Security.ServerRoles;
+using Oblatix.CyveTor.Server.Server.AppSettings;
+using Oblatix.CyveTor.Server.Server.ProductivityAndCategories.Settings;
+using Oblatix.CyveTor.Server.Server.Teams;
+using Oblatix.CyveTor.Server.Server.Users.LoginMethods;
+using Oblatix.CyveTor.Server.Services;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.AsyncHelpers;
+using Oblatix.CyveTor.Shared.Multitenancy;
+using Oblatix.CyveTor.Shared.ProductivityAndCategories.Settings;
+using Oblatix.CyveTor.Shared.Teams;
+using Oblatix.CyveTor.Shared.Timelines;
+using Oblatix.CyveTor.Shared.Users;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+#pragma warning disable IDE0060
+
+namespace Oblatix.CyveTor.Server.Users;
+
+public partial class UserService(
+	IUserDatabase userDatabase,
+	ServerRoleDatabase serverRoleDatabase,
+	TeamDatabase teamDatabase,
+	LeaveService leaveService,
+	LeaveTypeDatabase leaveTypeDatabase,
+	IWindowsUserFinder windowsUserFinder,
+	ITimelineService timelineService,
+	PasswordHasher passwordHasher,
+	ScreenshotsDiagnosticsService screenshotsDiagnosticsService,
+	GlobalAppSettings globalAppSettings,
+	ILogger<UserService> logger,
+	TokenGenerator tokenGenerator,
+	IUserContextScopeFactory userContextScopeFactory,
+	IMultitenancySettings multitenancySettings,
+	NotificationService notificationService,
+	IServiceProvider serviceProvider,
+	TagCombinationListDatabase tagCombinationListDatabase,
+	AnnualLeaveDatabase annualLeaveDatabase,
+	AssignmentUpdaterFactory assignmentUpdaterFactory) : IUserService
+{
+	private readonly IUserDatabase _userDatabase = userDatabase;
+	private readonly ServerRoleDatabase _serverRoleDatabase = serverRoleDatabase;
+	private readonly TeamDatabase _teamDatabase = teamDatabase;
+	private readonly LeaveService _leaveService = leaveService;
+	private readonly LeaveTypeDatabase _leaveTypeDatabase = leaveTypeDatabase;
+	private readonly IWindowsUserFinder _windowsUserFinder = windowsUserFinder;
+	private readonly ITimelineService _timelineService = timelineService;
+	private readonly PasswordHasher _passwordHasher = passwordHasher;
+	private readonly ScreenshotsDiagnosticsService _screenshotsDiagnosticsService = screenshotsDiagnosticsService;
+	private readonly GlobalAppSettings _globalAppSettings = globalAppSettings;
+	private readonly Microsoft.Extensions.Logging.ILogger<UserService> _logger = logger;
+	private readonly TokenGenerator _tokenGenerator = tokenGenerator;
+	private readonly IUserContextScopeFactory _userContextScopeFactory = userContextScopeFactory;
+	private readonly IMultitenancySettings _multitenancySettings = multitenancySettings;
+	private readonly NotificationService _notificationService = notificationService;
+	private readonly TagCombinationListDatabase _tagCombinationListDatabase = tagCombinationListDatabase;
+	private readonly AnnualLeaveDatabase _annualLeaveDatabase = annualLeaveDatabase;
+	private readonly AssignmentUpdaterFactory _assignmentUpdaterFactory = assignmentUpdaterFactory;
+	private readonly AsyncLockWithKey _getOrCreateUserLock = new(true);
+	private readonly LicenseInfoProvider _licenseReader = serviceProvider.GetRequiredService<LicenseInfoProvider>();
+
+	public bool CanEditUsers => true;
+
+	public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
+	{
+		var user = await Get2Async(userId, cancellationToken);
+		if (user is null) return;
+
+		if (user.Team != null)
+		{
+			// Assignments are recalculated against the user's current team before the row is
+			// removed, while the user can still be loaded.
+			_ = await _assignmentUpdaterFactory.UserChanged(user, user.Team);
+		}
+
+		await _userDatabase.DeleteAsync(userId, cancellationToken);
+		// Runs after the delete so the cleanup finds this user among the deleted ones; it also
+		// sweeps leftovers from any earlier deletions.
+		await RemoveAllDeletedUserReferencesAsync(cancellationToken);
+	}
+
+	public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+	{
+		// The order matters: created-by entries and project ownership are rewritten and leave
+		// authorizers pruned before the final pass removes the remaining references to deleted
+		// users.
+		await _userDatabase.DeleteAllEntriesForCreatedByUserWhoWasDeleted(cancellationToken);
+		await _teamDatabase.UpdateProjectsCreatedByDeletedUser(cancellationToken);
+		await _leaveService.RemoveAllDeletedPeopleFromAuthorizers();
+		await _userDatabase.DeleteAllReferencesToDeletedUser(cancellationToken);
+	}
+
+	[SupportedOSPlatform("windows")]
+	public async Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken)
+	{
+		var toUpdate = new List<ServerUser>();
+
+		foreach (var user in users)
+		{
+			var directoryUser = _windowsUserFinder.FindWindowsUserByDomainName(user.WindowsDomainName);
+			if (directoryUser is null)
+			{
+				continue;
+			}
+
+			// Null directory values count as empty strings, so a user stored with "" is not
+			// rewritten on every sync. Only users with a real difference are saved.
+			if (user.FirstName != (directoryUser.Name ?? "") ||
+				user.LastName != (directoryUser.Surname ?? "") ||
+				user.Email != (directoryUser.Email ?? ""))
+			{
+				user.FirstName = directoryUser.Name ?? "";
+				user.LastName = directoryUser.Surname ?? "";
+				user.Email = directoryUser.Email ?? "";
+				toUpdate.Add(user);
+			}
+		}
+
+		var notUpdated = await _userDatabase.AddOrUpdateAsync(toUpdate, cancellationToken);
+		if (notUpdated.Any())
+		{
+			_logger.LogWarning("Failed to update names for following users: {Users}", notUpdated);
+		}
+
+		// Called with the changed users even when some of them failed to save.
+		await HandleDuplicateEmails(toUpdate, cancellationToken);
+	}
+
+	[SupportedOSPlatform("windows")]
+	public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
+	{
+		var duplicateParameters = await _userDatabase.GetDuplicateUsernameParametersAsync(cancellationToken);
+		if (!duplicateParameters.Any())
+		{
+			return;
+		}
+
+		foreach (var parameter in duplicateParameters)
+		{
+			var directoryUser = _windowsUserFinder.FindWindowsUserByDomainName(parameter.WindowsDomain);
+			if (directoryUser is null)
+			{
+				continue;
+			}
+
+			// New username is the first letter of the directory name plus the surname, e.g. "Anna"
+			// and "Novak" give "ANovak". With a null name only the surname is used. An empty name
+			// makes the range throw.
+			var newUsername = directoryUser.Name?[..1] + directoryUser.Surname;
+
+			await _userDatabase.UpdateUsernameAsync(parameter.UserId, newUsername, cancellationToken);
+		}
+	}
+
+	public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
+	{
+		// Users are resolved in parallel; duplicates of one domain name are serialized by the
+		// keyed lock inside GetOrCreateUserAsync.
+		var tasks = userSources.Select(async userSource =>
+		{
+			return (await GetOrCreateUserAsync(userSource, cancellationToken)).User;
+		});
+
+		return await Task.WhenAll(tasks);
+	}
+
+	public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
+	{
+		var result = await GetCurrentUserAsync(userSource, cancellationToken);
+		if (result.User is not null)
+		{
+			return result;
+		}
+
+		// Double-checked locking keyed by WindowsDomainName: the first lookup skips the lock for
+		// existing users, and the second lookup under the lock stops two concurrent callers for
+		// the same name from both creating the user.
+		using var userLock = await _getOrCreateUserLock.Take(userSource.WindowsDomainName);
+		result = await GetCurrentUserAsync(userSource, cancellationToken);
+		if (result.User is not null)
+		{
+			return result;
+		}
+
+		var user = await CreateUserAsync(userSource, cancellationToken);
+		// Annual leave is assigned only to newly created users and only when a global annual leave
+		// exists. A failed assignment is logged and the user is still returned.
+		if (await _annualLeaveDatabase.GetGlobal() is not { } globalAnnualLeave)
+		{
+			return new(user);
+		}
+
+		if (!await _leaveService.TryAssignAnnualLeaveToUser(user.Id, globalAnnualLeave.Id))
+		{
+			_logger.LogWarning("User {UserId} failed to create annual allowed leave.", user.Id);
+		}
+
+		return new(user);
+	}
+
+	public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
+	{
+		return await _userDatabase.TryGetAsync(userSource, cancellationToken);
+	}
+
+	public async Task<ServerUser?> CreateUserAsync(IUserSource cyveTorUser, CancellationToken cancellationToken)
+	{
+		await _userDatabase.AddAsync([cyveTorUser], cancellationToken);
+
+		Team? team = null;
+		// A team is looked up only when the source carries a team id and auto-assign on import is
+		// enabled; the id may match either the team's ExternalId or its CustomImportId.
+		if (cyveTorUser.TeamExternalId is not null && _globalAppSettings.RootOptions.Multitenancy.AutoAssignTeamOnImport)
+		{
+			team = await _teamDatabase.TryGetTeamByExpressionAsync(c => c.ExternalId == cyveTorUser.TeamExternalId || c.CustomImportId == cyveTorUser.TeamExternalId, cancellationToken);
+		}
+
+		if (team is null)
+		{
+			// The user is reloaded by username after the insert so the returned object carries the
+			// stored Id.
+			return await Get2Async(cyveTorUser.Username, cancellationToken);
+		}
+
+		var createdUser = await Get2Async(cyveTorUser.Username, cancellationToken);
+		if (createdUser is not null)
+		{
+			await SetPrimaryTeamAsync(createdUser.Id, team.Id, cancellationToken);
+		}
+
+		return createdUser;
+	}
+
+	public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
+	{
+		_logger.LogDebug("Unlocking user {UserName}", user.Username);
+		await _userDatabase.UnlockUserAsync(user, cancellationToken);
+		return await Get2Async(user.Username, cancellationToken);
+	}
+
+	public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
+	{
+		_logger.LogDebug("Locking user {UserName}", user.Username);
+		await _userDatabase.LockUserAsync(user, cancellationToken);
+		return await Get2Async(user.Username, cancellationToken);
+	}
+
+	public async Task<ServerUser?> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
+	{
+		var user = (ServerUser?)await _userDatabase.FindAsync(userId: userId, cancellationToken: cancellationToken);
+
+		if (user is null) return null;
+
+		// Also true when both are null, so clearing an already teamless user writes nothing.
+		if (user.Team?.Id == primaryTeamId)
+		{
+			// no change
+			return user;
+		}
+
+		user.TeamId = primaryTeamId;
+
+		if (user.TeamSettings is not null)
+		{
+			// TeamSettings is a record, so a copy with the new TeamId replaces it to keep it in
+			// step with TeamId.
+			user.TeamSettings = user.TeamSettings with { TeamId = primaryTeamId };
+		}
+
+		await _userDatabase.AddOrUpdateAsync([user], cancellationToken);
+
+		// Assignments are updated only when the saved user has a team; clearing the primary team
+		// skips this step.
+		if (user.Team is not { } newTeam)
+		{
+			return user;
+		}
+
+		await _assignmentUpdaterFactory.UserChanged(user, newTeam);
+		return user;
+	}
+}
