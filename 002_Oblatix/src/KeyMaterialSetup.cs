@@ -7,7 +7,7 @@ internal static class KeyMaterialSetup
 	{
 		var key = "KEY_PLACEHOLDER_24_BYTES";
 		TripleDesCipher.SetKeyBytes(key.Select(o => (byte)o).ToArray());
-		XmlCipher.SetKey(Convert.FromBase64String("XmlCipherKeyPlaceholder="));
+		XmlCipher.SetKey(Convert.FromBase64String("XmlCipherKeyPlaceholderForAesKey"));
 	}
 	internal static void LoadIv()
 	{

@@ -113,9 +113,9 @@ internal class FileXmlKeyRepository : IXmlRepository
   {
     if (element == null) throw new ArgumentNullException(nameof(element));
 
-    // Letters and digits only, so the name cannot add separators or ".." and the file stays inside
-    // the keys folder.
-    if (string.IsNullOrEmpty(friendlyName) || !friendlyName.All(char.IsLetterOrDigit)) throw new InvalidOperationException($"Invalid friendly name: '{friendlyName}'. Only letters and digits are allowed.");
+    // Letters, digits and dashes only ("key-" and a GUID), so the name cannot add separators or
+    // ".." and the file stays inside the keys folder.
+    if (string.IsNullOrEmpty(friendlyName) || !friendlyName.All(c => char.IsLetterOrDigit(c) || c == '-')) throw new InvalidOperationException($"Invalid friendly name: '{friendlyName}'. Only letters, digits and dashes are allowed.");
 
     var keysDir = GetKeysDir();
 

@@ -108,6 +108,8 @@ namespace Server.Shell
 				_serviceProvider = AutofacConfiguratorFactory
 					.Create(_appSettings, startupArguments)
 					.Configure();
+				_startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
+				_startupServiceController.StartAllServicesAsync(CancellationToken.None).GetAwaiter().GetResult();
 				
 				_webHost = _serviceProvider.GetRequiredService<IWebHost>();
 				_webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
@@ -123,6 +125,14 @@ namespace Server.Shell
 					ApplicationLog.WriteInfo("Minimum activity date: {0}", minActivityDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
 				}
 			}
+		}
+		/// <summary>
+		/// The Windows service's start: the command line's initialize-and-start.
+		/// </summary>
+		public void Start(CancellationToken cancellationToken)
+		{
+			cancellationToken.ThrowIfCancellationRequested();
+			Initialize<Startup>(new ServerStartupArguments(Environment.GetCommandLineArgs().Skip(1).ToArray()), null, true);
 		}
 		public void Shutdown()
 		{

@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Shared.Helpers;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;

@@ -1,0 +1,1 @@
+internal record CharBytePair<TChar, TValue>(TChar Char, TValue Value);

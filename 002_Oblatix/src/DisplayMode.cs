@@ -1,0 +1,5 @@
+internal enum DisplayMode
+{
+	Hex,
+	Base32
+}

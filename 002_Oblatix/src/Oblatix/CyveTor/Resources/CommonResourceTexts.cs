@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Resources
+{
+	public static class CommonResourceTexts
+	{
+		public const string WrongClientVersion = "Wrong client version.";
+	}
+}

@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Server.Authentication.CyveTor
+{
+	/// <summary>
+	/// Built-in accounts ("CyveTor" authentication).
+	/// </summary>
+	public class CyveTorAuthenticationModule
+	{
+	}
+}

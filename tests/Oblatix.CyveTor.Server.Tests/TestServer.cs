@@ -1,0 +1,94 @@
+using System.Diagnostics;
+using System.Net;
+using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Logging;
+using Server.Shell;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Oblatix.CyveTor.Server.Tests
+{
+	/// <summary>
+	/// Starts the server as Program does, on 127.0.0.1 with a free port and a temporary data
+	/// directory; Services is the program's container on the same data directory.
+	/// </summary>
+	public sealed class TestServer : IDisposable
+	{
+		public TestServer(string dataDir = null, params string[] args)
+		{
+			DataDir = dataDir ?? Directory.CreateTempSubdirectory("cyvetor-").FullName;
+			var arguments = new ServerStartupArguments(["--urls", "http://127.0.0.1:0", "--data-dir", DataDir, .. args]);
+			Settings = new GlobalAppSettings(arguments);
+			ApplicationLog.Writer = new FileLoggerWriter(Settings.GetSnapshot().LogsDir());
+			_controller = new WebHostController(Settings, ApplicationLog.Writer, () => TimeSpan.Zero);
+			KeyMaterialSetup.LoadKey();
+			KeyMaterialSetup.LoadIv();
+			Url = _controller.Initialize<Startup>(arguments, null, true).TrimEnd('/');
+			Services = AutofacConfiguratorFactory.Create(Settings, arguments).Configure();
+			Client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(Url) };
+		}
+
+		public string DataDir { get; }
+		public GlobalAppSettings Settings { get; }
+		public string Url { get; }
+		public IServiceProvider Services { get; }
+		public HttpClient Client { get; }
+
+		public string ReadLog()
+		{
+			return string.Concat(Directory.GetFiles(Settings.GetSnapshot().LogsDir()).Select(File.ReadAllText));
+		}
+
+		public void Dispose()
+		{
+			Client.Dispose();
+			_controller.Stop("test finished");
+			_controller.Shutdown();
+		}
+
+		readonly WebHostController _controller;
+	}
+
+	/// <summary>
+	/// The server as its own process, as a user starts it.
+	/// </summary>
+	public sealed class ServerProcess : IDisposable
+	{
+		public ServerProcess(string dataDir, params string[] args)
+		{
+			var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+			foreach (var arg in new[] { typeof(Program).Assembly.Location, "--urls", "http://127.0.0.1:0", "--data-dir", dataDir }.Concat(args))
+			{
+				info.ArgumentList.Add(arg);
+			}
+			_process = Process.Start(info);
+		}
+
+		public string ReadLine()
+		{
+			var line = _process.StandardOutput.ReadLineAsync();
+			return line.Wait(TimeSpan.FromSeconds(60)) ? line.Result : throw new TimeoutException("No output from the server.");
+		}
+
+		public string SignalAndReadRest(string signal)
+		{
+			Process.Start("kill", ["-" + signal, _process.Id.ToString()]).WaitForExit();
+			var rest = _process.StandardOutput.ReadToEnd();
+			_process.WaitForExit(60000);
+			return rest;
+		}
+
+		public void Dispose()
+		{
+			if (!_process.HasExited)
+			{
+				_process.Kill();
+			}
+			_process.Dispose();
+		}
+
+		readonly Process _process;
+	}
+}
