@@ -34,7 +34,7 @@ internal class LicenseInfoProvider
         // A free key is answered locally without calling the licensing service.
         if (licenseKey.Kind == LicenseType.None)
         {
-            return LicenseInfo.Free;
+            return LicenseInfo.Default;
         }
 
         // A null result from the service is returned as null, the same as having no stored key.

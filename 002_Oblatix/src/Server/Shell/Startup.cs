@@ -9,6 +9,8 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.AppInsights;
+using Oblatix.CyveTor.Server.Authentication.CyveTor;
+using Oblatix.CyveTor.Server.Web;
 using Oblatix.CyveTor.Shared.AppSettings;
 
 namespace Server.Shell
@@ -22,6 +24,8 @@ namespace Server.Shell
 
 		public void ConfigureServices([NotNull] IServiceCollection services)
 		{
+			services.AddControllers(options => options.Filters.Add<ApiExceptionFilter>());
+			CyveTorAuthenticationModule.ConfigureServices(services);
 			services.AddDataProtection();
 			services.AddSingleton<IConfigureOptions<KeyManagementOptions>>(provider => new ConfigureOptions<KeyManagementOptions>(options =>
 				options.XmlRepository = new FileXmlKeyRepository(provider.GetRequiredService<IGlobalAppSettingsSnapshot>(), provider.GetRequiredService<ILoggerFactory>())));
@@ -41,7 +45,11 @@ namespace Server.Shell
 			app.UseRouting();
 			app.UseAuthentication();
 			app.UseAuthorization();
-			app.UseEndpoints(endpoints => endpoints.MapControllers());
+			app.UseEndpoints(endpoints =>
+			{
+				endpoints.MapControllers();
+				CyveTorAuthenticationModule.MapEndpoints(endpoints);
+			});
 		}
 
 		[NotNull]

@@ -1,6 +1,8 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
+using Oblatix.CyveTor.Server.Authentication.CyveTor;
+using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Web;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Screenshots;
@@ -43,6 +45,9 @@ namespace Oblatix.CyveTor.Server
 			builder.RegisterType<StartupServiceController>().SingleInstance();
 			builder.RegisterType<StorageConfigurationStartupService>().AsSelf().As<IStartupService>().SingleInstance();
 			builder.RegisterType<ScreenshotStorageConfigurationService>().SingleInstance();
+			builder.RegisterType<FirstAdministratorStartupService>().As<IStartupService>().SingleInstance();
+			builder.RegisterModule<SingletonRegistrationModule>();
+			builder.RegisterModule<SecurityModule>();
 			return new AutofacServiceProvider(builder.Build());
 		}
 

@@ -84,6 +84,8 @@ namespace Oblatix.CyveTor.Shared.AppSettings
 			["--data-dir"] = "DataDir",
 			["--logs-dir"] = "LogsDir",
 			["--min-activity-date"] = "MinActivityDate",
+			["--admin-user"] = "AdminUser",
+			["--admin-password"] = "AdminPassword",
 		};
 
 		readonly SemaphoreSlim _lock = new(1, 1);

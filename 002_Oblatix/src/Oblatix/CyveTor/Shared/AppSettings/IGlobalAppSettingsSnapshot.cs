@@ -9,10 +9,10 @@ namespace Oblatix.CyveTor.Shared.AppSettings
 		IConfiguration Configuration { get; }
 
 		/// <summary>
-		/// A stored value by its dotted path ("Leave.ApprovalRequired"), or null.
+		/// The stored settings of the scope, by dotted path ("Leave.ApprovalRequired").
 		/// </summary>
-		[CanBeNull]
-		JToken GetValue([NotNull] string path);
+		[NotNull]
+		JObject Values { get; }
 	}
 
 	internal class GlobalAppSettingsSnapshot : IGlobalAppSettingsSnapshot
@@ -20,16 +20,11 @@ namespace Oblatix.CyveTor.Shared.AppSettings
 		public GlobalAppSettingsSnapshot([NotNull] IConfiguration configuration, [NotNull] JObject values)
 		{
 			Configuration = configuration;
-			_values = values;
+			Values = values;
 		}
 
 		public IConfiguration Configuration { get; }
 
-		public JToken GetValue(string path)
-		{
-			return _values.SelectToken(path);
-		}
-
-		readonly JObject _values;
+		public JObject Values { get; }
 	}
 }

@@ -40,12 +40,12 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.License
                 return null;
 
             // A trial view carries only the quantity, with no name, key, hash or upgrade date.
-            if (storedLicense.LicenseKey.Kind == LicenseKeyType.Trial)
+            if (storedLicense.Source.Kind == LicenseType.None)
             {
                 return new LicenseViewModel
                 {
                     LicenseType = "trial",
-                    Quantity = storedLicense.LicenseData.Quantity,
+                    Quantity = storedLicense.Options.Sequence,
                 };
             }
             else
@@ -53,11 +53,11 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.License
                 return new LicenseViewModel
                 {
                     LicenseType = "license",
-                    LicenseName = storedLicense.LicenseKey.Key,
-                    LicenseKey = storedLicense.LicenseKey.Secret,
-                    FreeUpgradeExpirationDate = storedLicense.LicenseData.FreeUpgradeExpirationDate?.ToDateTime(TimeOnly.MinValue),
-                    Quantity = storedLicense.LicenseData.Quantity,
-                    LicenseKeyHash = storedLicense.LicenseData.LicenseKeyHash,
+                    LicenseName = storedLicense.Source.Key,
+                    LicenseKey = storedLicense.Source.Secret,
+                    FreeUpgradeExpirationDate = storedLicense.Options.Date?.ToDateTime(TimeOnly.MinValue),
+                    Quantity = storedLicense.Options.Sequence,
+                    LicenseKeyHash = storedLicense.Options.Label,
                 };
             }
         }
@@ -74,16 +74,15 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.License
             {
                 // Name and key are trimmed, so whitespace around pasted values does not affect the
                 // check. Null inputs pass through as null.
-                var licenseData = _licenseDataProvider.GetLicenseData(licenseName?.Trim(), licenseKey?.Trim());
-                // No licence data is reported as SHA1NotSupported, the same as the exception
-                // below. InvalidLicenseKey is never returned here.
+                var licenseData = _licenseDataProvider.GetLicense(licenseName?.Trim(), licenseKey?.Trim());
+                // No licence data means the name and key were refused.
                 if (licenseData == null)
-                    return LicenseCheckResult.SHA1NotSupported;
-                if (licenseData.IsExpired)
+                    return LicenseCheckResult.InvalidLicenseKey;
+                if (!licenseData.IsEnabled)
                     return LicenseCheckResult.Expired;
 
                 // A null error message means the name and key were accepted.
-                return new LicenseCheckResult(null, licenseData.FreeUpgradeExpirationDate?.ToDateTime(TimeOnly.MinValue), licenseData.Quantity);
+                return new LicenseCheckResult(null, licenseData.Date?.ToDateTime(TimeOnly.MinValue), licenseData.Sequence);
             }
             catch (SHA1EncryptionNotSupportedException)
             {

@@ -1,0 +1,8 @@
+internal enum LicenseType
+{
+    /// <summary>
+    /// The free key: the trial.
+    /// </summary>
+    None,
+    PromoCyveTor
+}

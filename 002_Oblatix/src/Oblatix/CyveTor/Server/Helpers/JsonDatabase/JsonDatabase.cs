@@ -1,0 +1,89 @@
+using System.Collections.Concurrent;
+using Newtonsoft.Json;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.AppSettings;
+
+namespace Oblatix.CyveTor.Server.Helpers.JsonDatabase
+{
+	/// <summary>
+	/// One store: a JSON array of records in one file of the data directory, read and written
+	/// whole under a lock per file.
+	/// </summary>
+	public class JsonDatabase<T>
+	{
+		public JsonDatabase([NotNull] GlobalAppSettings appSettings, [NotNull] string name)
+		{
+			_appSettings = appSettings;
+			_name = name;
+		}
+
+		[ItemNotNull]
+		public async Task<T[]> ReadAsync(CancellationToken cancellationToken)
+		{
+			return await UpdateAsync(items => items.ToArray(), cancellationToken, write: false).ConfigureAwait(false);
+		}
+
+		/// <summary>
+		/// Runs the change on the stored records and writes them back.
+		/// </summary>
+		public async Task<TResult> UpdateAsync<TResult>([NotNull] Func<List<T>, TResult> change, CancellationToken cancellationToken, bool write = true)
+		{
+			var path = Path.Combine(_appSettings.GetSnapshot().DataDir(), "db", _name + ".json");
+			var fileLock = Locks.GetOrAdd(path, _ => new SemaphoreSlim(1, 1));
+			await fileLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+			try
+			{
+				var items = File.Exists(path) ? JsonConvert.DeserializeObject<List<T>>(await File.ReadAllTextAsync(path, CancellationToken.None).ConfigureAwait(false)) : [];
+				var result = change(items);
+				if (write)
+				{
+					Directory.CreateDirectory(Path.GetDirectoryName(path));
+					await File.WriteAllTextAsync(path, JsonConvert.SerializeObject(items, Formatting.Indented), CancellationToken.None).ConfigureAwait(false);
+				}
+				return result;
+			}
+			finally
+			{
+				fileLock.Release();
+			}
+		}
+
+		/// <summary>
+		/// Replaces the record with the same id, or adds it with the next free id when its id is 0.
+		/// </summary>
+		public Task<T> SaveAsync([NotNull] T item, [NotNull] Func<T, int> getId, [NotNull] Func<T, int, T> withId, CancellationToken cancellationToken)
+		{
+			return UpdateAsync(items =>
+			{
+				var id = getId(item);
+				if (id == 0)
+				{
+					item = withId(item, items.Count == 0 ? 1 : items.Max(getId) + 1);
+					items.Add(item);
+				}
+				else
+				{
+					var index = items.FindIndex(i => getId(i) == id);
+					if (index < 0)
+					{
+						items.Add(item);
+					}
+					else
+					{
+						items[index] = item;
+					}
+				}
+				return item;
+			}, cancellationToken);
+		}
+
+		public Task<int> DeleteAsync([NotNull] Predicate<T> match, CancellationToken cancellationToken)
+		{
+			return UpdateAsync(items => items.RemoveAll(match), cancellationToken);
+		}
+
+		static readonly ConcurrentDictionary<string, SemaphoreSlim> Locks = new();
+		readonly GlobalAppSettings _appSettings;
+		readonly string _name;
+	}
+}
