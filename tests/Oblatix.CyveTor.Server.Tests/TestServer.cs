@@ -1,5 +1,12 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
+using Autofac;
+using Microsoft.Extensions.DependencyInjection;
+using Oblatix.CyveTor.Server.Authentication.CyveTor;
+using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Server.Security.ServerRoles;
+using Oblatix.CyveTor.Shared.Users;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
@@ -35,6 +42,43 @@ namespace Oblatix.CyveTor.Server.Tests
 		public string Url { get; }
 		public IServiceProvider Services { get; }
 		public HttpClient Client { get; }
+
+		/// <summary>
+		/// Adds a built-in user through the program's stores; an administrator when asked.
+		/// </summary>
+		public ServerUser AddUser(string userName, string password = "password", bool administrator = false)
+		{
+			var user = ServerUser.CreateNew(CyveTorAuthenticationModule.UserType, userName, userName, userName);
+			user.Password = Services.GetRequiredService<PasswordHasher>().HashPassword(password);
+			user = Services.GetRequiredService<IUserDatabase>().SaveAsync(user, default).Result;
+			if (administrator)
+			{
+				Services.GetRequiredService<ServerRoleDatabase>().AddAdministratorAsync(user.UserId, default).Wait();
+			}
+			return user;
+		}
+
+		/// <summary>
+		/// A client with the cookie of the user, signed in through the sign-in endpoint.
+		/// </summary>
+		public HttpClient SignIn(string userName, string password = "password")
+		{
+			var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(Url) };
+			client.PostAsJsonAsync("ui-api/sign-in", new { userName, password }).Result.EnsureSuccessStatusCode();
+			return client;
+		}
+
+		/// <summary>
+		/// A lifetime scope of the program's container that runs as the user, with the user's
+		/// server roles, as a request of that user does.
+		/// </summary>
+		public ILifetimeScope ScopeFor(ServerUser user)
+		{
+			var scope = Services.GetRequiredService<ILifetimeScope>().BeginLifetimeScope();
+			var token = scope.Resolve<AuthorizationReader>().CreateAuthorizationTokenAsync(AuthorizationUser.Create(user), default).Result;
+			scope.Resolve<IUserContextScopeFactory>().Create(new UserContext(user, token, null));
+			return scope;
+		}
 
 		public string ReadLog()
 		{
