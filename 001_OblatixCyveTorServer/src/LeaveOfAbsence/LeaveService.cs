@@ -19,7 +19,7 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence
         /// <summary>
         /// Keyed by employee id as a string, so changes to different employees run in parallel.
         /// </summary>
-        private readonly AsyncLockWithKey _updateLockWithKey = new(throwWhenDisposed: true);
+        private static readonly AsyncLockWithKey _updateLockWithKey = new(throwWhenDisposed: true);
         private readonly LeaveDatabase _leaveDatabase;
         private readonly LeaveTypeDatabase _leaveTypeDatabase;
         private readonly IUserAccessor _userAccessor;
@@ -169,7 +169,7 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence
 
             // Notifications are sent after the lock is released, so a slow sender does not hold up
             // other changes for the same employee.
-            await _leaveNotificationSender.SendLeaveCreatedNotificationsAsync(leave, _userAccessor.User.UserId,
+            await _leaveNotificationSender.SendLeaveCreatedNotificationsAsync(savedLeave, _userAccessor.User.UserId,
                 cancellationToken);
 
             return savedLeave;

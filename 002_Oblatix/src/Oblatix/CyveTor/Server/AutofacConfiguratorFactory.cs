@@ -48,6 +48,7 @@ namespace Oblatix.CyveTor.Server
 			builder.RegisterType<FirstAdministratorStartupService>().As<IStartupService>().SingleInstance();
 			builder.RegisterModule<SingletonRegistrationModule>();
 			builder.RegisterModule<SecurityModule>();
+			builder.RegisterModule<LeaveOfAbsence.LeaveModule>();
 			return new AutofacServiceProvider(builder.Build());
 		}
 
