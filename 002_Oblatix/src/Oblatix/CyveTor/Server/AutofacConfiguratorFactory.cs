@@ -48,6 +48,8 @@ namespace Oblatix.CyveTor.Server
 			builder.RegisterType<FirstAdministratorStartupService>().As<IStartupService>().SingleInstance();
 			builder.RegisterModule<SingletonRegistrationModule>();
 			builder.RegisterModule<SecurityModule>();
+			builder.RegisterModule<Controllers.WebSite.Admin.Settings.MyTimelines.MyTimelinesModule>();
+			builder.RegisterModule<Shared.Timelines.TimelinesModule>();
 			return new AutofacServiceProvider(builder.Build());
 		}
 
