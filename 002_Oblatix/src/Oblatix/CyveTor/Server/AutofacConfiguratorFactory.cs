@@ -49,6 +49,8 @@ namespace Oblatix.CyveTor.Server
 			builder.RegisterModule<SingletonRegistrationModule>();
 			builder.RegisterModule<SecurityModule>();
 			builder.RegisterModule<LeaveOfAbsence.LeaveModule>();
+			builder.RegisterModule<Controllers.WebSite.Admin.Settings.MyTimelines.MyTimelinesModule>();
+			builder.RegisterModule<Shared.Timelines.TimelinesModule>();
 			return new AutofacServiceProvider(builder.Build());
 		}
 
