@@ -569,5 +569,18 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence
                 await CanCurrentUserSkipApproval().ConfigureAwait(false),
                 approvalRequired);
         }
+
+        /// <summary>
+        /// Leaves whose approver is gone or marked as deleted keep no approver.
+        /// </summary>
+        public async Task RemoveAllDeletedPeopleFromAuthorizers()
+        {
+            var userIds = (await _userDatabase.GetAsync(UserDatabaseQuery.All).ConfigureAwait(false)).Select(u => u.UserId).ToHashSet();
+            var leaves = await _leaveDatabase.GetAllAsync(CancellationToken.None).ConfigureAwait(false);
+            foreach (var leave in leaves.Where(l => l.ApproverId is { } approverId && !userIds.Contains(approverId)))
+            {
+                await _leaveDatabase.SaveAsync(leave with { ApproverId = null }, CancellationToken.None).ConfigureAwait(false);
+            }
+        }
     }
 }

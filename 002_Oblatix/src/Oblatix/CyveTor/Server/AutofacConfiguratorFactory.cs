@@ -51,6 +51,7 @@ namespace Oblatix.CyveTor.Server
 			builder.RegisterModule<LeaveOfAbsence.LeaveModule>();
 			builder.RegisterModule<Controllers.WebSite.Admin.Settings.MyTimelines.MyTimelinesModule>();
 			builder.RegisterModule<Shared.Timelines.TimelinesModule>();
+			builder.RegisterModule<Users.UsersModule>();
 			return new AutofacServiceProvider(builder.Build());
 		}
 

@@ -9,5 +9,13 @@ namespace Oblatix.CyveTor.Server
 		{
 			return collection == null || collection.Count == 0;
 		}
+
+		public static void RemoveRange<T>(this List<T> list, IEnumerable<T> items)
+		{
+			foreach (var item in items)
+			{
+				list.Remove(item);
+			}
+		}
 	}
 }

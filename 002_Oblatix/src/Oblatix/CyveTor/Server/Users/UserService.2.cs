@@ -1,26 +1,16 @@
 using System;
 using System.Data.Common;
 using System.Linq;
-using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.CyveTor.Server.Collections;
-using Oblatix.CyveTor.Server.DbConnection;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
-using Oblatix.CyveTor.Server.Settings;
-using Oblatix.CyveTor.Server.UiHandlers.Handlers.SessionHandlers;
-using Oblatix.CyveTor.Shared.Api;
-using Oblatix.CyveTor.Shared.Approvals;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Extensions;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.ProductivityAndCategories;
-using Oblatix.CyveTor.Shared.Projects;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Users;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 
 namespace Oblatix.CyveTor.Server.Users;
@@ -30,7 +20,7 @@ public partial class UserService : IUserService
     public async Task<bool> CanUserPerformOperationAsync(int currentUserId, ServerUser user, ServerUserOperation serverUserOperation, CancellationToken cancellationToken)
     {
         var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
-        var hasValidLicense = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+        var hasValidLicense = await HasUserCapacityAsync(cancellationToken).ConfigureAwait(false);
         var permissionsBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, hasValidLicense));
         return permissionsBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
     }
@@ -75,7 +65,7 @@ public partial class UserService : IUserService
         }
 
         var lockSecret = TripleDesCipher.Encrypt(user.LockSecret);
-        var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+        var isUserCountBelowLicenseLimit = await HasUserCapacityAsync(cancellationToken).ConfigureAwait(false);
         var serverUser = ServerUser.CreateNew(
             "CyveTor",
             user.UserKey,

@@ -2,22 +2,11 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.CyveTor.Common;
-using Oblatix.CyveTor.Common.Multitenancy;
-using Oblatix.CyveTor.Common.SystemSettings.Constants;
-using Oblatix.CyveTor.Server.Helpers.Http;
 using Oblatix.CyveTor.Server.Helpers.JsonDatabase;
-using Oblatix.CyveTor.Server.Settings;
-using Oblatix.CyveTor.Server.UiHandlers.Admin.Users;
-using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Areas.User.Actions.DataLock;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.ApplicationSettings;
-using Oblatix.CyveTor.Shared.Helpers;
-using Oblatix.CyveTor.Shared.Helpers.Reactive;
 using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Shared.Profiling;
-using Oblatix.CyveTor.Shared.TimelineSearch;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Users;
 
@@ -36,7 +25,7 @@ namespace Oblatix.CyveTor.Server.Users
                 if (matchingUser != null && !matchingUser.Deleted)
                 {
                     matchingUser = await _userDatabase.SaveAsync(matchingUser.Delete(), cancellationToken).ConfigureAwait(false);
-                    await RemoveAllUserReferencesAsync(matchingUser, cancellationToken).ConfigureAwait(false);
+                    await ((IUserService)this).RemoveAllUserReferences(matchingUser, cancellationToken).ConfigureAwait(false);
                 }
             }
         }

@@ -3,17 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.CyveTor.Application.Logs.RawEvents;
-using Oblatix.CyveTor.Server.Diagnostics;
-using Oblatix.CyveTor.Server.Diagnostics.Health;
-using Oblatix.CyveTor.Server.Diagnostics.Health.HealthChecks;
-using Oblatix.CyveTor.Server.UiHandlers;
-using Oblatix.CyveTor.Server.UiHandlers.Api.License.Status;
-using Oblatix.CyveTor.Server.UiHandlers.Shared.Users;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Extensions;
-using Oblatix.CyveTor.Shared.Locking;
 using Oblatix.CyveTor.Shared.Logging;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.Users;
@@ -59,7 +50,7 @@ public partial class UserService : IUserService
 
                     dbServerUser = ServerUser.CreateNew(userSource.UserType, userSource.UserKey, userSource.Username ?? "", userDetails.Name ?? "");
 
-                    var licenseLimitStatus = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+                    var licenseLimitStatus = await HasUserCapacityAsync(cancellationToken).ConfigureAwait(false);
 
                     // The user is still stored once the seat limit is reached, but archived, so
                     // sign-in is recorded without taking a licence seat.
@@ -92,7 +83,7 @@ public partial class UserService : IUserService
             // The settings snapshot and licence check are read once for the whole batch, so every
             // user is judged against the same state.
             string authType = _globalAppSettings.GetSnapshot().AuthenticationType();
-            var verifyUserCount = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+            var verifyUserCount = await HasUserCapacityAsync(cancellationToken).ConfigureAwait(false);
             var usersOperationBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authType, currentUserId, verifyUserCount));
 
             // ToDictionary throws if two users share a UserId.

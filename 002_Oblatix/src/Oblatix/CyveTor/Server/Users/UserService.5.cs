@@ -1,10 +1,5 @@
-using Oblatix.CyveTor.Server.Authorization.AuthSource;
-using Oblatix.CyveTor.Server.Authorization.AuthSource.Flows;
-using Oblatix.CyveTor.Server.EmailSendings;
-using Oblatix.CyveTor.Server.Guards;
 using Oblatix.CyveTor.Server.Licensing;
 using Oblatix.CyveTor.Shared;
-using Oblatix.CyveTor.Shared.Authorization;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.Users;
 using System.Collections.Generic;
@@ -21,20 +16,8 @@ public partial class UserService : IUserService
         using (Profiler.Task("UserService.RemoveAllDeletedUserReferences")) {
             IEnumerable<ServerUser> users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, cancellationToken).ConfigureAwait(false);
             foreach (ServerUser user in users.Where(candidate => candidate.Deleted)) {
-                await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+                await ((IUserService)this).RemoveAllUserReferences(user, cancellationToken).ConfigureAwait(false);
             }
-        }
-    }
-
-    public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken = default)
-    {
-        using (Profiler.Task("UserService.GetOrCreateUsersAsync")) {
-            List<ServerUser> users = new List<ServerUser>();
-            foreach (IUserSource user in userSources) {
-                GetOrCreateUserResult result = await GetOrCreateUserAsync(user, cancellationToken).ConfigureAwait(false);
-                users.Add(result.ServerUser);
-            }
-            return users.ToArray();
         }
     }
 
@@ -42,7 +25,7 @@ public partial class UserService : IUserService
     {
         LicenseInfo? license = _licenseReader.GetLicense();
         ServerUser[] cyveTorUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);
-        return cyveTorUsers.Length < (license?.Limits.MaximumNumberOfUsers ?? 1);
+        return cyveTorUsers.Length < (license?.Options.Sequence ?? 1);
     }
 
     public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken = default)

@@ -2,11 +2,8 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.CyveTor.Server.Database;
 using Oblatix.CyveTor.Server.Users;
-using Oblatix.CyveTor.Shared.Extensions.DateAndTime;
 using Oblatix.CyveTor.Shared.Profiling;
-using Oblatix.CyveTor.Shared.Timeline;
 using Oblatix.CyveTor.Shared.Users;
 using Microsoft.Extensions.Logging;
 

@@ -1,7 +1,6 @@
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.Screenshots;
 using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Server.Settings;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.ProductivityAndCategories.Settings;
@@ -25,7 +24,7 @@ public partial class UserService : IUserService
         // team, settings and assignment steps below run after it is disposed.
         using (_userContextScopeFactory.Create(new UserContext(user, AuthorizationToken.NotSet, SettingsScopes.User(user.UserId))))
         {
-            await DeleteUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+            await RemoveUserFromTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
             await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(user.UserId, cancellationToken);
 
             await _leaveService.DeleteAllForUserAsync(user.UserId, cancellationToken);
@@ -61,7 +60,7 @@ public partial class UserService : IUserService
                 await _teamDatabase.SaveAsync(team.RemoveMember(user.UserId), cancellationToken).ConfigureAwait(false);
         }
 
-        await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+        await DeleteWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 
         // delete screenshots
         try

@@ -12,7 +12,7 @@ public partial class UserService : IUserService
     public async Task RenameDuplicateUsernames(CancellationToken cancellationToken)
     {
         using var _ = Profiler.Task($"{nameof(UserService)}.{nameof(RenameDuplicateUsernames)}");
-        var users     = await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false);
+        var users     = await _userDatabase.GetAsync(UserDatabaseQuery.All, cancellationToken).ConfigureAwait(false);
         var duplicate = users.Where(user => !string.IsNullOrEmpty(user.Username))
                              .GroupBy(user => user.Username, StringComparer.OrdinalIgnoreCase)
                              .ToDictionary(group => group.Key, group => group.ToArray())

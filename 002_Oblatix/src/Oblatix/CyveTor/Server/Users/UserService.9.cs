@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Events;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.Users;
 
@@ -29,20 +28,6 @@ public partial class UserService: IUserService
         await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
     }
 
-
-    public async Task<ServerUser?> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken)
-    {
-        using var _ = Profiler.Task(nameof(UserService) + "." + nameof(SetPrimaryTeamAsync));
-
-        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserId(userId), cancellationToken).ConfigureAwait(false);
-        var user = users.SingleOrDefault();
-        if (user == null)
-        {
-            return null;
-        }
-        user = user.SetPrimaryTeamId(primaryTeamId);
-        return await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-    }
 
     public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
     {

@@ -2,18 +2,11 @@ using System.Runtime.Versioning;
 using Autofac;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.CyveTor.Server.Logs;
 using Oblatix.CyveTor.Server.Notifications;
-using Oblatix.CyveTor.Server.Notifications.CategorizationEvents;
 using Oblatix.CyveTor.Server.Plugins.TagCombinationsStore;
 using Oblatix.CyveTor.Server.Screenshots;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
-using Oblatix.CyveTor.Server.Server.AppSettings;
-using Oblatix.CyveTor.Server.Server.ProductivityAndCategories.Settings;
-using Oblatix.CyveTor.Server.Server.Teams;
-using Oblatix.CyveTor.Server.Server.Users.LoginMethods;
-using Oblatix.CyveTor.Server.Services;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.AsyncHelpers;
@@ -72,24 +65,6 @@ public partial class UserService(
 	private readonly LicenseInfoProvider _licenseReader = serviceProvider.GetRequiredService<LicenseInfoProvider>();
 
 	public bool CanEditUsers => true;
-
-	public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
-	{
-		var user = await Get2Async(userId, cancellationToken);
-		if (user is null) return;
-
-		if (user.Team != null)
-		{
-			// Assignments are recalculated against the user's current team before the row is
-			// removed, while the user can still be loaded.
-			_ = await _assignmentUpdaterFactory.UserChanged(user, user.Team);
-		}
-
-		await _userDatabase.DeleteAsync(userId, cancellationToken);
-		// Runs after the delete so the cleanup finds this user among the deleted ones; it also
-		// sweeps leftovers from any earlier deletions.
-		await RemoveAllDeletedUserReferencesAsync(cancellationToken);
-	}
 
 	public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
 	{
@@ -176,90 +151,9 @@ public partial class UserService(
 		return await Task.WhenAll(tasks);
 	}
 
-	public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-	{
-		var result = await GetCurrentUserAsync(userSource, cancellationToken);
-		if (result.User is not null)
-		{
-			return result;
-		}
-
-		// Double-checked locking keyed by WindowsDomainName: the first lookup skips the lock for
-		// existing users, and the second lookup under the lock stops two concurrent callers for
-		// the same name from both creating the user.
-		using var userLock = await _getOrCreateUserLock.Take(userSource.WindowsDomainName);
-		result = await GetCurrentUserAsync(userSource, cancellationToken);
-		if (result.User is not null)
-		{
-			return result;
-		}
-
-		var user = await CreateUserAsync(userSource, cancellationToken);
-		// Annual leave is assigned only to newly created users and only when a global annual leave
-		// exists. A failed assignment is logged and the user is still returned.
-		if (await _annualLeaveDatabase.GetGlobal() is not { } globalAnnualLeave)
-		{
-			return new(user);
-		}
-
-		if (!await _leaveService.TryAssignAnnualLeaveToUser(user.Id, globalAnnualLeave.Id))
-		{
-			_logger.LogWarning("User {UserId} failed to create annual allowed leave.", user.Id);
-		}
-
-		return new(user);
-	}
-
-	public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-	{
-		return await _userDatabase.TryGetAsync(userSource, cancellationToken);
-	}
-
-	public async Task<ServerUser?> CreateUserAsync(IUserSource cyveTorUser, CancellationToken cancellationToken)
-	{
-		await _userDatabase.AddAsync([cyveTorUser], cancellationToken);
-
-		Team? team = null;
-		// A team is looked up only when the source carries a team id and auto-assign on import is
-		// enabled; the id may match either the team's ExternalId or its CustomImportId.
-		if (cyveTorUser.TeamExternalId is not null && _globalAppSettings.RootOptions.Multitenancy.AutoAssignTeamOnImport)
-		{
-			team = await _teamDatabase.TryGetTeamByExpressionAsync(c => c.ExternalId == cyveTorUser.TeamExternalId || c.CustomImportId == cyveTorUser.TeamExternalId, cancellationToken);
-		}
-
-		if (team is null)
-		{
-			// The user is reloaded by username after the insert so the returned object carries the
-			// stored Id.
-			return await Get2Async(cyveTorUser.Username, cancellationToken);
-		}
-
-		var createdUser = await Get2Async(cyveTorUser.Username, cancellationToken);
-		if (createdUser is not null)
-		{
-			await SetPrimaryTeamAsync(createdUser.Id, team.Id, cancellationToken);
-		}
-
-		return createdUser;
-	}
-
-	public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-	{
-		_logger.LogDebug("Unlocking user {UserName}", user.Username);
-		await _userDatabase.UnlockUserAsync(user, cancellationToken);
-		return await Get2Async(user.Username, cancellationToken);
-	}
-
-	public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-	{
-		_logger.LogDebug("Locking user {UserName}", user.Username);
-		await _userDatabase.LockUserAsync(user, cancellationToken);
-		return await Get2Async(user.Username, cancellationToken);
-	}
-
 	public async Task<ServerUser?> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
 	{
-		var user = (ServerUser?)await _userDatabase.FindAsync(userId: userId, cancellationToken: cancellationToken);
+		var user = (ServerUser?)await _userDatabase.GetUserAsync(userId, cancellationToken);
 
 		if (user is null) return null;
 

@@ -86,6 +86,7 @@ namespace Oblatix.CyveTor.Shared.AppSettings
 			["--min-activity-date"] = "MinActivityDate",
 			["--admin-user"] = "AdminUser",
 			["--admin-password"] = "AdminPassword",
+			["--directory-file"] = "DirectoryFile",
 		};
 
 		readonly SemaphoreSlim _lock = new(1, 1);
