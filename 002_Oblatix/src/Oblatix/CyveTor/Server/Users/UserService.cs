@@ -141,7 +141,7 @@ public partial class UserService(
 
 	public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
 	{
-		// Users are resolved in parallel; duplicates of one domain name are serialized by the
+		// Users are resolved in parallel; duplicates of one user (type and key) are serialized by the
 		// keyed lock inside GetOrCreateUserAsync.
 		var tasks = userSources.Select(async userSource =>
 		{

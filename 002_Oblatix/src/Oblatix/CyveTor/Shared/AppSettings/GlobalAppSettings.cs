@@ -66,7 +66,11 @@ namespace Oblatix.CyveTor.Shared.AppSettings
 
 		internal void DeleteScope([NotNull] string scope)
 		{
-			File.Delete(GetScopePath(scope));
+			var path = GetScopePath(scope);
+			if (File.Exists(path))
+			{
+				File.Delete(path);
+			}
 		}
 
 		string GetScopePath(string scope)
