@@ -34,6 +34,12 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence
 			}, cancellationToken);
 		}
 
+		[ItemNotNull]
+		public Task<LeaveType[]> GetAllAsync(CancellationToken cancellationToken)
+		{
+			return _database.ReadAsync(cancellationToken);
+		}
+
 		public Task DeleteAllForTenantAsync(CancellationToken cancellationToken)
 		{
 			return _database.DeleteAsync(_ => true, cancellationToken);

@@ -52,6 +52,7 @@ namespace Oblatix.CyveTor.Server
 			builder.RegisterModule<Controllers.WebSite.Admin.Settings.MyTimelines.MyTimelinesModule>();
 			builder.RegisterModule<Shared.Timelines.TimelinesModule>();
 			builder.RegisterModule<Users.UsersModule>();
+			builder.RegisterModule<Reporting.ReportingModule>();
 			return new AutofacServiceProvider(builder.Build());
 		}
 

@@ -2,7 +2,6 @@ using Oblatix.CyveTor.Server.Controllers.WebSite.Personal.Dashboard;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Attendance;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports.Productivity;
-using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports.Spans;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Dashboard;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Categories.UiRequests;

@@ -219,7 +219,7 @@ public class TeamReport(
 			expectedWorkTime += summary.ExpectedWorkTime;
 			overtime += summary.Overtime;
 
-			if (summary.OvertimeViolation)
+			if (summary.WorkTimeViolation)
 			{
 				hasViolation = true;
 				violationsCount++;

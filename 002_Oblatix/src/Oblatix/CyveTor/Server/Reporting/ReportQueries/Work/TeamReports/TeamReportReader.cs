@@ -137,17 +137,17 @@ public class TeamReportReader(
 		return new TeamReport(
 			currentPeriod: currentPeriod,
 			previousPeriod: previousPeriod,
-			currentDate: currentDate,
-			todaySummaries: allDayWorkSummaries,
-			times: productivitySourceData?.Times,
+			today: currentDate,
+			dayWorkSummariesByUserId: allDayWorkSummaries,
+			productivityTimes: productivitySourceData?.Times,
 			dayWorkplaceSummaries: dayWorkplaceSummaries,
-			userDisplayNamesById: displayNamesByUserId,
+			displayNamesByUserId: displayNamesByUserId,
 			leaves: leaves,
 			translation: translation,
-			categoriesTimes: categoriesSourceData?.Times,
+			categoryTimes: categoriesSourceData?.Times,
 			categories: categories,
-			categoryDisplayOrder: categoryDisplayOrder,
-			settingsSnapshot: settingsSnapshot
+			categoryOrder: categoryDisplayOrder,
+			snapshot: settingsSnapshot
 		);
 	}
 }

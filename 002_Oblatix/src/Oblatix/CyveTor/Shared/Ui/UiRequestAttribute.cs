@@ -1,0 +1,22 @@
+namespace Oblatix.CyveTor.Shared.Ui
+{
+	/// <summary>
+	/// Who may send a UI request: User any signed-in user, Data a signed-in user on that user's own
+	/// data (a UserId in the request must be the user's), Admin an administrator.
+	/// </summary>
+	public enum UiRequestAccess
+	{
+		User,
+		Data,
+		Admin
+	}
+
+	/// <summary>
+	/// Marks a request that the UI-request endpoint takes by its type name.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Class)]
+	public class UiRequestAttribute(UiRequestAccess access) : Attribute
+	{
+		public UiRequestAccess Access { get; } = access;
+	}
+}

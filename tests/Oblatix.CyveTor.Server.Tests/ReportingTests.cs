@@ -1,0 +1,127 @@
+using System.Net;
+using System.Net.Http.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Oblatix.CyveTor.Server.LeaveOfAbsence;
+using Oblatix.CyveTor.Server.LeaveOfAbsence.LeaveRequests;
+using Oblatix.CyveTor.Shared.Teams;
+using Oblatix.CyveTor.Shared.Timelines;
+using Oblatix.CyveTor.Shared.Users;
+
+namespace Oblatix.CyveTor.Server.Tests
+{
+	/// <summary>
+	/// Ann works since Wed 5 March 2025 (8 h expected, 9:00 to 17:00); "today" is Wed 12 March.
+	/// </summary>
+	public sealed class ReportingTests : IDisposable
+	{
+		readonly TestServer _server = new();
+		readonly ServerUser _ann, _bob;
+
+		public ReportingTests()
+		{
+			_ann = _server.AddUser("ann");
+			_bob = _server.AddUser("bob");
+			Set("WorkTime", new { ExpectedHoursPerDay = 8, StartTime = "09:00", EndTime = "17:00" });
+			Set("Productivity.Applications", new { code = "Productive", game = "Unproductive" });
+			Set("Categories", new[] { new { Id = 1, Name = "Dev", Color = "red", Tags = new[] { "dev" } }, new { Id = 2, Name = "Meet", Color = "blue", Tags = new[] { "meet" } } });
+			AddTimeline(_ann, TimelineSchema.ComputerUsage, "05 09:00 17:00 Active", "07 09:00 18:00 Active", "10 09:00 12:00 Active Office", "10 13:00 18:00 Active Office", "11 09:30 16:00 Active Remote", "12 09:00 11:00 Active");
+			AddTimeline(_ann, TimelineSchema.Applications, "11 09:30 11:30 w code", "12 09:00 10:00 w code", "12 10:00 11:00 w game");
+			AddTimeline(_ann, TimelineSchema.Tags, "10 10:00 12:00 dev", "10 12:00 13:00 meet");
+			AddTimeline(_bob, TimelineSchema.ComputerUsage, "10 10:00 14:00 Active");
+			AddLeave(_ann, 14, 17);
+			AddLeave(_bob, 12, 13);
+		}
+
+		public void Dispose() => _server.Dispose();
+
+		void Set(string path, object value)
+		{
+			using var updater = _server.Settings.GetUpdaterForGlobalScopeAsync(default).Result;
+			updater.Set(path, value);
+			updater.CommitAsync(default).Wait();
+		}
+
+		/// <summary>
+		/// Activities "day-of-March start end name [group]".
+		/// </summary>
+		void AddTimeline(ServerUser user, TimelineSchema schema, params string[] activities)
+		{
+			var items = activities.Select(a => a.Split(' ')).Select(a => new TimelineActivity(DateTime.Parse($"2025-03-{a[0]}T{a[1]}"), DateTime.Parse($"2025-03-{a[0]}T{a[2]}"), a[3], a.ElementAtOrDefault(4)));
+			_server.Services.GetRequiredService<ITimelineService>().SaveTimelineAsync(new Timeline { OwnerId = user.UserId, Schema = schema, DeviceName = "pc", Activities = items.ToArray() }, default).Wait();
+		}
+
+		void AddLeave(ServerUser user, int from, int to)
+		{
+			var type = _server.Services.GetRequiredService<LeaveTypeDatabase>().GetAnnualLeaveType(default).Result;
+			_server.Services.GetRequiredService<LeaveDatabase>().SaveAsync(Leave.CreateNew(user.UserId, type.Id, new(2025, 3, from), new(2025, 3, to), LeaveApprovalStatus.ApprovalNotRequired, null), default).Wait();
+		}
+
+		static HttpResponseMessage Send(HttpClient client, string request, object body)
+		{
+			var message = new HttpRequestMessage(HttpMethod.Post, "ui-api/ui-request/" + request) { Content = JsonContent.Create(body) };
+			message.Headers.Add("X-Client-Time", "2025-03-12T12:00:00");
+			return client.SendAsync(message).Result;
+		}
+
+		static JObject Post(HttpClient client, string request, object body)
+		{
+			var response = Send(client, request, body);
+			Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+			return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+		}
+
+		static string Figures(JToken token, params string[] names) => string.Join(" ", names.Select(n => token.SelectToken(n) is { Type: not JTokenType.Null } t ? t.ToString() : "null"));
+
+		[Fact]
+		public void PersonalDashboardComputesTheUsersFigures()
+		{
+			var dashboard = Post(_server.SignIn("ann"), "GetPersonalDashboardRequest", new { date = "2025-03-12" });
+
+			var today = dashboard["todayData"];
+			Assert.Equal("7200 28800 50 100 -1800 -27000 Annual leave", Figures(today, "workTime.workTime", "workTime.expectedWorkTime", "productivity.productivityPctToday", "productivity.productivityPctPreviousWorkDay",
+				"overtimeBalance.weeklyOvertimeBalance", "overtimeBalance.monthlyOvertimeBalance", "leave.name"));
+			var month = dashboard["monthlyComparisonData"]["currentMonth"];
+			Assert.Equal("-27000 75 Between 09:00 and 10:00 97 55 45 1 2 1 5 0 1 Dev 67 Meet 33", Figures(month, "overtime", "productivityPct", "mostProductive", "activePct", "workplace.officePct", "workplace.remotePct",
+				"startEndViolations.startTimeViolationDays", "startEndViolations.endTimeViolationDays", "workTimeViolationDays", "workStatus.atWorkDays", "workStatus.onLeaveDays", "workStatus.missingDataDays",
+				"topCategories[0].name", "topCategories[0].usagePct", "topCategories[1].name", "topCategories[1].usagePct"));
+			Assert.Equal("null null null null", Figures(dashboard["monthlyComparisonData"]["previousMonth"], "productivityPct", "mostProductive", "workplace", "topCategories"));
+
+			var untagged = dashboard["untaggedTimeData"]["days"].Single(d => (string)d["date"] == "2025-03-10");
+			Assert.Equal("32400 21600", Figures(untagged, "computerUsageDayDuration", "untaggedTime"));
+			var history = dashboard["workHistoryData"];
+			Assert.Equal(["NotInsideFirstActiveTime", "Unknown", "ExpectedWorktimeAchieved", "ExpectedWorktimeNotAchieved", "Leave", "NoStatus"],
+				new[] { 1, 6, 10, 11, 14, 20 }.Select(d => (string)history["days"].Single(h => (string)h["date"] == $"2025-03-{d:00}")["type"]));
+			Assert.Equal("2025-01-01 2025-03-31 2025-03-10 2025-03-16 False", Figures(history, "from", "to", "weeks[10].from", "weeks[10].to", "weeks[10].goalAchieved"));
+
+			_server.AddUser("carl");
+			Assert.All(Post(_server.SignIn("carl"), "GetPersonalDashboardRequest", new { date = "2025-03-12" }).Properties(), p => Assert.Equal(JTokenType.Null, p.Value.Type));
+		}
+
+		[Fact]
+		public void TeamDashboardComputesTheTeamsFiguresForWhomTheCallerMayView()
+		{
+			_server.AddUser("boss", administrator: true);
+			_server.AddUser("carl");
+			var team = _server.Services.GetRequiredService<TeamDatabase>().SaveAsync(new Team { Name = "T", Members = [new(_ann.UserId), new(_bob.UserId)] }, default).Result;
+			var request = new { currentPeriodFrom = "2025-03-01", currentPeriodTo = "2025-03-31", previousPeriodFrom = "2025-02-01", previousPeriodTo = "2025-02-28", teamId = team.Id, userIds = Array.Empty<string>() };
+
+			var dashboard = Post(_server.SignIn("boss"), "GetTeamDashboardRequest", request);
+
+			Assert.Equal("5 75 -70200 8 131400 3360 True 55 45 97", Figures(dashboard["periodicalComparisonData"]["currentPeriod"], "workDays", "productivityPct", "overtime", "expectedWorkDays", "workTime", "expectedWorkTime",
+				"isWorkTimeExpected", "workplace.officePct", "workplace.remotePct", "activePct"));
+			Assert.Equal("0 0 20 null", Figures(dashboard["periodicalComparisonData"]["previousPeriod"], "workDays", "overtime", "expectedWorkDays", "workplace"));
+			Assert.Equal("ann 1 2 bob 1 1", Figures(dashboard, "startEndViolations[0].displayName", "startEndViolations[0].lateArrivals", "startEndViolations[0].earlyLeaves", "startEndViolations[1].displayName",
+				"startEndViolations[1].lateArrivals", "startEndViolations[1].earlyLeaves"));
+			Assert.Equal("bob 1 43200 ann 1 27000", Figures(dashboard, "workTimeViolations[0].displayName", "workTimeViolations[0].violations", "workTimeViolations[0].difference", "workTimeViolations[1].displayName",
+				"workTimeViolations[1].violations", "workTimeViolations[1].difference"));
+			Assert.Equal("Annual leave", (string)dashboard["usersOnLeave"].Single()["leaveName"]);
+			Assert.StartsWith("bob - returns on ", (string)dashboard["usersOnLeave"][0]["description"]);
+			Assert.Equal("ann 1 bob 1", Figures(dashboard, "usersMissingData[0].displayName", "usersMissingData[0].days", "usersMissingData[1].displayName", "usersMissingData[1].days"));
+			Assert.Equal("Dev 67 2:00 Meet 33 1:00", Figures(dashboard, "top3Categories[0].name", "top3Categories[0].usagePct", "top3Categories[0].totalTime", "top3Categories[1].name", "top3Categories[1].usagePct", "top3Categories[1].totalTime"));
+			Assert.Equal("ann Annual leave", Figures(dashboard["upcomingLeaves"].Single(), "displayName", "leaveName"));
+
+			Assert.All(Post(_server.SignIn("carl"), "GetTeamDashboardRequest", request).Properties(), p => Assert.Equal(JTokenType.Null, p.Value.Type));
+		}
+	}
+}
