@@ -1,9 +1,21 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Security;
+using Autofac;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Personal.Dashboard;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.LeaveOfAbsence.LeaveRequests;
+using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.PersonalReports;
+using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.TeamReports;
+using Oblatix.CyveTor.Server.Security.ServerRoles;
+using Oblatix.CyveTor.Server.TranslationServices;
+using Oblatix.CyveTor.Server.Web;
+using Oblatix.CyveTor.Shared.Intervals;
+using Oblatix.CyveTor.Shared.Time;
+using Oblatix.CyveTor.Shared.Ui;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Users;
@@ -48,7 +60,7 @@ namespace Oblatix.CyveTor.Server.Tests
 		void AddTimeline(ServerUser user, TimelineSchema schema, params string[] activities)
 		{
 			var items = activities.Select(a => a.Split(' ')).Select(a => new TimelineActivity(DateTime.Parse($"2025-03-{a[0]}T{a[1]}"), DateTime.Parse($"2025-03-{a[0]}T{a[2]}"), a[3], a.ElementAtOrDefault(4)));
-			_server.Services.GetRequiredService<ITimelineService>().SaveTimelineAsync(new Timeline { OwnerId = user.UserId, Schema = schema, DeviceName = "pc", Activities = items.ToArray() }, default).Wait();
+			_server.Services.GetRequiredService<ITimelineService>().SaveTimelineAsync(new Timeline { OwnerId = user.UserId, Schema = schema, DeviceName = activities[0], Activities = items.ToArray() }, default).Wait();
 		}
 
 		void AddLeave(ServerUser user, int from, int to)
@@ -122,6 +134,94 @@ namespace Oblatix.CyveTor.Server.Tests
 			Assert.Equal("ann Annual leave", Figures(dashboard["upcomingLeaves"].Single(), "displayName", "leaveName"));
 
 			Assert.All(Post(_server.SignIn("carl"), "GetTeamDashboardRequest", request).Properties(), p => Assert.Equal(JTokenType.Null, p.Value.Type));
+		}
+
+		[Fact]
+		public void DaySummaryFollowsWorkTimeSettingsAndLeave()
+		{
+			Set("WorkTime.WorkFreeDays", new[] { new { Date = "2025-03-07", Name = "Holiday" } });
+			Set("WorkTime.AdditionalWorkDays", new[] { new { Date = "2025-03-09", Name = "Sunday shift" } });
+			Set("WorkTime.CustomWorkTime", new[] { new { UserId = _bob.UserId, ExpectedHoursPerDay = 4, StartTime = "10:00" } });
+			var reader = _server.ScopeFor(_ann).Resolve<DayWorkSummaryReader>();
+			var days = reader.GetAsync(DayWorkSummaryQuery.GroupByUser(new(2025, 3, 4), new(2025, 3, 14)) with { Filter = new TimelineFilter([_ann.UserId, _bob.UserId]) }).Result;
+
+			string Day(int user, int day) => days[user].Single(d => d.Date.Day == day) is var d
+				? $"{d.ShouldBeAtWork} {d.ExpectedWorkTime.Seconds} {d.Overtime.Seconds} {d.ArrivedLate} {d.LeftEarly} {d.WorkTimeViolation} {d.IsWeekend} {d.IsWorkFreeDay} {d.LeaveType?.Name}"
+				: null;
+			Assert.Equal("False 0 0 False False False False False ", Day(_ann.UserId, 4));
+			Assert.Equal("True 28800 -5400 True True True False False ", Day(_ann.UserId, 11));
+			Assert.Equal("False 0 32400 False False False False True ", Day(_ann.UserId, 7));
+			Assert.Equal("False 0 0 False False False True False ", Day(_ann.UserId, 8));
+			Assert.Equal("True 28800 -28800 False False False True False ", Day(_ann.UserId, 9));
+			Assert.Equal("False 0 0 False False False False False Annual leave", Day(_ann.UserId, 14));
+			Assert.Equal("True 14400 0 False False False False False ", Day(_bob.UserId, 10));
+			Assert.Equal("False 0 0 False False False False False Annual leave", Day(_bob.UserId, 12));
+		}
+
+		[Fact]
+		public void PersonalReportJudgesSpecialDaysAndShowsTheHourIn12HourFormat()
+		{
+			AddTimeline(_ann, TimelineSchema.ComputerUsage, "08 10:00 11:00 Active");
+			Set("WorkTime.AdditionalWorkDays", new[] { new { Date = "2025-03-09", Name = "Sunday shift" } });
+			Set("Display.HourFormat", "H12");
+			var today = new DateOnly(2025, 3, 12);
+			var report = _server.ScopeFor(_ann).Resolve<PersonalReportReader>().GetAsync(_ann.UserId, today, Interval.Create(new DateOnly(2025, 3, 10), today), Interval.Create(new DateOnly(2025, 3, 3), new DateOnly(2025, 3, 9)), Interval.Create(new DateOnly(2025, 1, 1), new DateOnly(2025, 3, 31)), default).Result;
+
+			var types = report.GetWorkHistoryForTheLast3Months().Days.Where(d => d.Date.Day is 8 or 9 && d.Date.Month == 3).Select(d => d.Type);
+			Assert.Equal([PersonalReportWorkHistoryType.ExpectedWorktimeAchieved, PersonalReportWorkHistoryType.Unknown], types);
+			var comparison = report.GetComparisonData();
+			Assert.Equal("Between 9AM and 10AM", comparison.CurrentComparisonRange.MostProductive);
+			Assert.Equal((null, -50400, 2), (comparison.PreviousComparisonRange.ProductivityPct, comparison.PreviousComparisonRange.Overtime.Seconds, comparison.PreviousComparisonRange.WorkStatus.MissingDataDays));
+			Assert.Equal(new PersonalReportWorkTimeViolations(new(63000), new(86400), new(-23400)), report.GetWorkTimeViolations());
+			Assert.Equal([new DateOnly(2025, 3, 11)], report.GetStartEndViolations().LateArrivalDays);
+		}
+
+		[Fact]
+		public async Task TeamReportKeepsTheThreeWorstAndFindsTheNextLeave()
+		{
+			var today = new DateOnly(2025, 3, 12);
+			DayWorkSummary Day(int user, int day, int workHours, int start = 9, LeaveType leave = null) => new()
+			{
+				UserId = user, Date = new(2025, 3, day), WorkTime = new(workHours * 3600), ActiveTime = new(workHours * 3600), DayDuration = new(workHours * 3600),
+				ExpectedWorkDayTime = new(8 * 3600), Start = new TimeOnly(start, 0), End = new TimeOnly(17, 0), ExpectedStart = new TimeOnly(9, 0), ExpectedEnd = new TimeOnly(17, 0),
+				IsAfterFirstActivityTime = true, LeaveType = leave,
+			};
+			var type = new LeaveType(1, "Leave", null, "green");
+			var summaries = new Dictionary<int, DayWorkSummary[]>
+			{
+				[1] = [Day(1, 10, 1, 10), Day(1, 11, 1, 10), Day(1, 12, 0, leave: type), Day(1, 25, 0, leave: type)],
+				[2] = [Day(2, 10, 2, 11), Day(2, 11, 0), Day(2, 12, 0)],
+				[3] = [Day(3, 10, 5, 12), Day(3, 11, 8), Day(3, 14, 0, leave: type)],
+				[4] = [Day(4, 10, 7, 13), Day(4, 11, 8, 10), Day(4, 21, 0, leave: type)],
+			};
+			Leave Leave(int user, int from, int to) => new(user, user, 1, new(2025, 3, from), new(2025, 3, to), LeaveApprovalStatus.Approved, null, null);
+			var report = new TeamReport(Interval.Create(new DateOnly(2025, 3, 10), today), Interval.Create(new DateOnly(2025, 3, 3), new DateOnly(2025, 3, 9)), today, summaries, null, null,
+				summaries.Keys.ToDictionary(k => k, k => "u" + k), [Leave(1, 12, 12), Leave(1, 25, 26), Leave(3, 14, 14), Leave(4, 21, 21)],
+				await _server.Services.GetRequiredService<TranslationCache>().GetTranslationAsync(), null, null, null, _server.Settings.GetSnapshot());
+
+			var summary = report.GetTeamReportSummary();
+			Assert.Equal(["u1 2 14", "u2 1 14", "u3 1 3"], summary.WorkTimeViolations.Select(v => $"{v.DisplayName} {v.Violations} {v.Difference.Seconds / 3600}"));
+			Assert.Equal(["u1 2", "u4 2", "u2 1"], summary.StartEndViolations.Select(v => $"{v.DisplayName} {v.LateArrivals}"));
+			Assert.Equal(["u2 2"], summary.MissingData.Select(m => $"{m.DisplayName} {m.Days}"));
+			Assert.Equal(["u1 Leave", "u3 Leave"], summary.UpcomingLeaves.Select(l => $"{l.DisplayName} {l.LeaveName}"));
+			Assert.Equal("u1 - returns on " + $"{new DateOnly(2025, 3, 12):D}", summary.UsersOnLeave.Single().Description);
+			var current = report.GetComparison().CurrentPeriod;
+			Assert.Equal((2, 3, -32 * 3600, 96 * 3600), (current.WorkDays, current.ExpectedWorkDays, current.Overtime.Seconds, current.WorkTime.Seconds + current.ExpectedWorkTime.Minutes * 60));
+		}
+
+		[Fact]
+		public async Task EndpointNeedsTheCookieAKnownRequestAndTheAccess()
+		{
+			Assert.Equal(HttpStatusCode.Unauthorized, Send(_server.Client, "GetTeamDashboardRequest", new { }).StatusCode);
+			var ann = _server.SignIn("ann");
+			Assert.Equal(HttpStatusCode.NotFound, Send(ann, "NoSuchRequest", new { }).StatusCode);
+			Assert.Equal(HttpStatusCode.BadRequest, Send(ann, "GetPersonalDashboardRequest", new { date = "March" }).StatusCode);
+
+			var roles = _server.Services.GetRequiredService<ServerRoleDatabase>();
+			await Assert.ThrowsAsync<SecurityException>(() => UiRequestController.AssertAccessAsync(UiRequestAccess.Admin, _ann.UserId, roles, default));
+			await UiRequestController.AssertAccessAsync(UiRequestAccess.Data, _ann.UserId, roles, default);
+			await roles.AddAdministratorAsync(_ann.UserId, default);
+			await UiRequestController.AssertAccessAsync(UiRequestAccess.Admin, _ann.UserId, roles, default);
 		}
 	}
 }
