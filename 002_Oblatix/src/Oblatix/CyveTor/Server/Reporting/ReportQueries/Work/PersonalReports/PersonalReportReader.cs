@@ -8,7 +8,6 @@ using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Ca
 using Oblatix.CyveTor.Server.Workplaces;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Intervals;
-using Oblatix.CyveTor.Shared.ProductivityAndCategories;
 
 namespace Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.PersonalReports;
 
