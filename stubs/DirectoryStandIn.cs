@@ -1,14 +1,15 @@
 using Newtonsoft.Json;
+using Oblatix.CyveTor.Server.ActiveDirectory;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared.AppSettings;
 
 /// <summary>
-/// Stand-in for the Windows directory (Active Directory, the Windows user lookup), which can't be
+/// Stand-in for the Windows directory (Active Directory's groups, the Windows user lookup), which can't be
 /// had here: its users and groups are read from the JSON file that --directory-file names, as
 /// {"users": [{"securityId", "windowsDomainName", "username", "name", "surname", "email"}],
 /// "groups": [{"id", "memberIds": [security ids]}]}. Without the file the directory is empty.
 /// </summary>
-internal class DirectoryStandIn(GlobalAppSettings appSettings) : IWindowsUserFinder
+internal class DirectoryStandIn(GlobalAppSettings appSettings) : IWindowsUserFinder, IActiveDirectoryApi
 {
 	public WindowsUser Find(string username)
 	{
@@ -23,6 +24,15 @@ internal class DirectoryStandIn(GlobalAppSettings appSettings) : IWindowsUserFin
 	public WindowsUser FindWindowsUserByDomainName(string domainName)
 	{
 		return Read().Users.FirstOrDefault(u => string.Equals(u.WindowsDomainName, domainName, StringComparison.OrdinalIgnoreCase));
+	}
+
+	public WindowsUser[] GetGroupMembers(string groupId)
+	{
+		var directory = Read();
+		return directory.Groups.FirstOrDefault(g => string.Equals(g.Id, groupId, StringComparison.OrdinalIgnoreCase))?.MemberIds
+			.Select(id => directory.Users.FirstOrDefault(u => u.SecurityId == id))
+			.Where(u => u != null)
+			.ToArray();
 	}
 
 	internal DirectoryData Read()

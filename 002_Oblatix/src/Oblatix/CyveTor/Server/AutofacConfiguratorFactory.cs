@@ -1,6 +1,7 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
+using Oblatix.CyveTor.Server.ActiveDirectory;
 using Oblatix.CyveTor.Server.Authentication.CyveTor;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Web;
@@ -52,6 +53,7 @@ namespace Oblatix.CyveTor.Server
 			builder.RegisterModule<Controllers.WebSite.Admin.Settings.MyTimelines.MyTimelinesModule>();
 			builder.RegisterModule<Shared.Timelines.TimelinesModule>();
 			builder.RegisterModule<Users.UsersModule>();
+			builder.RegisterActiveDirectory();
 			return new AutofacServiceProvider(builder.Build());
 		}
 

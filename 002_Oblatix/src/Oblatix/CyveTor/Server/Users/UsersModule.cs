@@ -30,7 +30,7 @@ public class UsersModule : Module
 		}
 		else
 		{
-			builder.RegisterType<DirectoryStandIn>().As<IWindowsUserFinder>().SingleInstance();
+			builder.RegisterType<DirectoryStandIn>().As<IWindowsUserFinder, ActiveDirectory.IActiveDirectoryApi>().SingleInstance();
 		}
 	}
 }

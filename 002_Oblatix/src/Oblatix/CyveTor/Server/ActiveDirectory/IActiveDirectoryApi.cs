@@ -1,0 +1,16 @@
+using Oblatix.CyveTor.Server.Users;
+
+namespace Oblatix.CyveTor.Server.ActiveDirectory
+{
+	/// <summary>
+	/// The directory's groups.
+	/// </summary>
+	public interface IActiveDirectoryApi
+	{
+		/// <summary>
+		/// The users of the group, members of its nested groups included; null for an unknown group.
+		/// </summary>
+		[CanBeNull]
+		WindowsUser[] GetGroupMembers([NotNull] string groupId);
+	}
+}
