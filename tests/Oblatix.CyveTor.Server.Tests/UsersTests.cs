@@ -191,7 +191,7 @@ namespace Oblatix.CyveTor.Server.Tests
 			await teams.SaveAsync(new Team { Name = "Dev", Members = [new(bob.UserId), new(_admin.UserId)] }, default);
 			using (var global = await _server.Settings.GetUpdaterForGlobalScopeAsync(default))
 			{
-				global.SetWorkTimeCustomWorkTime([new CustomWorkTime { UserId = bob.UserId }, new CustomWorkTime { UserId = _admin.UserId }]);
+				global.SetWorkTimeCustomWorkTime([new CustomWorkTimeSettings { UserId = bob.UserId }, new CustomWorkTimeSettings { UserId = _admin.UserId }]);
 				await global.CommitAsync(default);
 			}
 			using (var own = await _server.Settings.GetUpdaterAsync([SettingsScopes.User(bob.UserId)], null, default))
@@ -250,7 +250,7 @@ namespace Oblatix.CyveTor.Server.Tests
 			foreach (var scope in new[] { SettingsScopes.Global, SettingsScopes.User(gone), SettingsScopes.User(_admin.UserId) })
 			{
 				using var updater = await _server.Settings.GetUpdaterAsync([scope], null, default);
-				updater.SetWorkTimeCustomWorkTime([new CustomWorkTime { UserId = gone }, new CustomWorkTime { UserId = _admin.UserId }]);
+				updater.SetWorkTimeCustomWorkTime([new CustomWorkTimeSettings { UserId = gone }, new CustomWorkTimeSettings { UserId = _admin.UserId }]);
 				await updater.CommitAsync(default);
 			}
 

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Oblatix.CyveTor.Shared.AppSettings
@@ -10,12 +9,12 @@ namespace Oblatix.CyveTor.Shared.AppSettings
 	public static class UserSettingsExtensions
 	{
 		[NotNull]
-		public static List<CustomWorkTime> GetWorkTimeCustomWorkTime([NotNull] this GlobalAppSettingsUpdater updater)
+		public static List<CustomWorkTimeSettings> GetWorkTimeCustomWorkTime([NotNull] this GlobalAppSettingsUpdater updater)
 		{
-			return updater.Get<List<CustomWorkTime>>(CustomWorkTimePath) ?? [];
+			return updater.Get<List<CustomWorkTimeSettings>>(CustomWorkTimePath) ?? [];
 		}
 
-		public static void SetWorkTimeCustomWorkTime([NotNull] this GlobalAppSettingsUpdater updater, [NotNull] List<CustomWorkTime> workTimes)
+		public static void SetWorkTimeCustomWorkTime([NotNull] this GlobalAppSettingsUpdater updater, [NotNull] List<CustomWorkTimeSettings> workTimes)
 		{
 			updater.Set(CustomWorkTimePath, workTimes);
 		}
@@ -44,16 +43,5 @@ namespace Oblatix.CyveTor.Shared.AppSettings
 
 		const string CustomWorkTimePath = "WorkTime.CustomWorkTime";
 		const string EmailReportsPath = "EmailReports";
-	}
-
-	/// <summary>
-	/// A user's own work time; the values other than the user are kept as they are stored.
-	/// </summary>
-	public class CustomWorkTime
-	{
-		public int UserId { get; set; }
-
-		[JsonExtensionData]
-		public IDictionary<string, JToken> Values { get; set; }
 	}
 }
