@@ -55,6 +55,7 @@ namespace Oblatix.CyveTor.Server
 			builder.RegisterModule<Users.UsersModule>();
 			builder.RegisterActiveDirectory();
 			builder.RegisterModule<Reporting.ReportingModule>();
+			builder.RegisterModule<Mailing.MailingModule>();
 			return new AutofacServiceProvider(builder.Build());
 		}
 

@@ -19,7 +19,7 @@ public record PersonalReportComparisonMailModel(string Overtime, string Producti
       // Rounds to two decimals, so 1 h 20 min gives "1.33h"; the decimal separator follows the
       // current culture.
       string? overtime = Math.Round(day.Overtime.TotalHours, 2) + "h";
-      string? productivityPercentage = day.ProductivityPct + "%";
+      string? productivityPercentage = day.ProductivityPct != null ? day.ProductivityPct + "%" : "-";
       string mostProductive = day.MostProductive ?? "-";
       string? activePercentage = day.ActivePct + "%";
       // Without workplace data the remote share shows a dash instead of a percentage.

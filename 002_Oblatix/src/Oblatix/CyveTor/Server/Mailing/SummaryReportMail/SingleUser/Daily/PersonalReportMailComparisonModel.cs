@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.PersonalReports;
-using Oblatix.CyveTor.Shared.ExtensionMethods;
 using Oblatix.CyveTor.Shared.TranslationServices;
 
 namespace Oblatix.CyveTor.Server.Mailing.SummaryReportMail.SingleUser.Daily;

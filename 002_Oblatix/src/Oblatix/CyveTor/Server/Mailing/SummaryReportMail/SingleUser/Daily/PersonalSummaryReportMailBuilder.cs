@@ -6,7 +6,6 @@ using Oblatix.CyveTor.Shared.ProductivityAndCategories.Database;
 using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.TranslationServices;
 using Oblatix.CyveTor.Shared.Users;
-using Oblatix.CyveTor.Shared.Workplaces.Settings;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,0 +1,55 @@
+using Oblatix.CyveTor.Shared.Intervals;
+using Oblatix.CyveTor.Shared.Time;
+
+namespace Oblatix.CyveTor.Server.Mailing.SummaryReportMail;
+
+public enum MailReportPeriod
+{
+	Weekly,
+	Monthly,
+	Annual
+}
+
+/// <summary>
+/// The periods that a summary mail compares: the current one and the one before it. The current one
+/// is the period of the date when it ends on the date or when forced, else the period before.
+/// </summary>
+public class MailPeriod
+{
+	public MailPeriod(MailReportPeriod reportPeriod, DateOnly date, DayOfWeek firstDayOfWeek, bool forceCurrentPeriod)
+	{
+		Func<DateOnly, Interval<DateOnly>> periodOf = reportPeriod switch
+		{
+			MailReportPeriod.Weekly => d => Interval.Create(d.WeekStart(firstDayOfWeek), d.WeekEnd(firstDayOfWeek)),
+			MailReportPeriod.Monthly => d => Interval.Create(d.MonthStart(), d.MonthEnd()),
+			MailReportPeriod.Annual => d => Interval.Create(new DateOnly(d.Year, 1, 1), new DateOnly(d.Year, 12, 31)),
+			_ => throw new ArgumentOutOfRangeException(nameof(reportPeriod))
+		};
+		ReportPeriod = reportPeriod;
+		Current = periodOf(date);
+		if (!forceCurrentPeriod && Current.End != date)
+		{
+			Current = periodOf(Current.Start.AddDays(-1));
+		}
+		Previous = periodOf(Current.Start.AddDays(-1));
+	}
+
+	public MailReportPeriod ReportPeriod { get; }
+
+	[NotNull]
+	public Interval<DateOnly> Current { get; }
+
+	[NotNull]
+	public Interval<DateOnly> Previous { get; }
+}
+
+public static class ReportMailLeaveHelper
+{
+	/// <summary>
+	/// Upcoming leave goes into the weekly and monthly mails; the annual one looks back only.
+	/// </summary>
+	public static bool IncludeLeaveInReport(MailReportPeriod period)
+	{
+		return period is MailReportPeriod.Weekly or MailReportPeriod.Monthly;
+	}
+}
