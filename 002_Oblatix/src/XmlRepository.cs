@@ -142,7 +142,7 @@ internal class FileXmlKeyRepository : IXmlRepository
     }
     catch (Exception ex)
     {
-      _logger.LogError(ex, "Key load failed: '?'.", path);
+      _logger.LogError(ex, "Key load failed: '{Path}'.", path);
 
       File.Delete(path);
     }
