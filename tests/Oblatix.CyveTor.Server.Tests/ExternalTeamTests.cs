@@ -9,7 +9,7 @@ namespace Oblatix.CyveTor.Server.Tests
 	public class ExternalTeamTests
 	{
 		[Fact]
-		public void RefreshMakesTheGroupsUsersTheTeamsMembers()
+		public void RefreshMakesTheGroupsUsersTheTeamsMembersWithinTheSeats()
 		{
 			using var server = StartWithDirectory();
 			var admin = server.AddUser("admin", administrator: true);
@@ -22,9 +22,10 @@ namespace Oblatix.CyveTor.Server.Tests
 			Assert.Equal(HttpStatusCode.OK, response.StatusCode);
 			var users = server.Services.GetRequiredService<IUserDatabase>().GetAsync(UserDatabaseQuery.All, default).Result;
 			var members = teams.GetAllAsync(default).Result.Single().Members.Select(m => users.Single(u => u.UserId == m.UserId)).ToArray();
-			Assert.Equal(["S-1", "S-2"], members.Select(u => u.UserKey).Order());
+			Assert.Equal(Enumerable.Range(1, 7).Select(i => "S-" + i), members.Select(u => u.UserKey).Order());
 			Assert.All(members, u => Assert.Equal("Windows", u.UserType));
-			Assert.All(members, u => Assert.False(u.Archived));
+			// The trial's seats: the administrator and five of the group.
+			Assert.Equal(LicenseInfo.Default.Options.Sequence - 1, members.Count(u => !u.Archived));
 		}
 
 		[Fact]
@@ -44,12 +45,12 @@ namespace Oblatix.CyveTor.Server.Tests
 		static TestServer StartWithDirectory()
 		{
 			var directoryFile = Path.GetTempFileName();
-			File.WriteAllText(directoryFile, """
-				{"users": [{"securityId": "S-1", "windowsDomainName": "CORP\\ann", "username": "ann", "name": "Ann", "surname": "Lee"},
-				           {"securityId": "S-2", "windowsDomainName": "CORP\\bob", "username": "bob", "name": "Bob", "surname": "Ray"},
-				           {"securityId": "S-3", "windowsDomainName": "CORP\\cid", "username": "cid"}],
-				 "groups": [{"id": "Sales", "memberIds": ["S-1", "S-2"]}]}
-				""");
+			var ids = Enumerable.Range(1, 7).Select(i => "S-" + i).ToArray();
+			File.WriteAllText(directoryFile, Newtonsoft.Json.JsonConvert.SerializeObject(new
+			{
+				users = ids.Select(id => new { securityId = id, windowsDomainName = "CORP\\" + id, username = id }),
+				groups = new[] { new { id = "Sales", memberIds = ids } },
+			}));
 			return new TestServer(null, "--directory-file", directoryFile);
 		}
 	}

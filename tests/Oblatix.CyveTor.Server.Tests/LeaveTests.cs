@@ -31,12 +31,7 @@ namespace Oblatix.CyveTor.Server.Tests
 
 		string[] NotificationsOf(ServerUser user) => Notifications.GetForUserAsync(user.UserId, default).Result.Select(n => n.Type + " " + n.Leave.UserId + " " + n.Notes).ToArray();
 
-		void RequireApproval(bool required)
-		{
-			using var updater = _server.Settings.GetUpdaterForGlobalScopeAsync(default).Result;
-			updater.Set("Leave.ApprovalRequired", required);
-			updater.CommitAsync(default).Wait();
-		}
+		void RequireApproval(bool required) => _server.SetSetting("Leave.ApprovalRequired", required);
 
 		[Fact]
 		public async Task CreateWithoutApprovalSavesOneLeaveADayAndRefusesTheRest()

@@ -18,35 +18,19 @@ namespace Oblatix.CyveTor.Server.Tests
 
 		Translation Translation => _server.Services.GetRequiredService<TranslationCache>().GetTranslationAsync().Result;
 
-		void Set(string path, object value)
-		{
-			using var updater = _server.Settings.GetUpdaterForGlobalScopeAsync(default).Result;
-			updater.Set(path, value);
-			updater.CommitAsync(default).Wait();
-		}
-
-		/// <summary>
-		/// Activities "day-of-March start end name [group]".
-		/// </summary>
-		void AddTimeline(int userId, TimelineSchema schema, params string[] activities)
-		{
-			var items = activities.Select(a => a.Split(' ')).Select(a => new TimelineActivity(DateTime.Parse($"2025-03-{a[0]}T{a[1]}"), DateTime.Parse($"2025-03-{a[0]}T{a[2]}"), a[3], a.ElementAtOrDefault(4)));
-			_server.Services.GetRequiredService<ITimelineService>().SaveTimelineAsync(new Timeline { OwnerId = userId, Schema = schema, DeviceName = "pc", Activities = items.ToArray() }, default).Wait();
-		}
-
 		[Fact]
 		public async Task BuilderMakesTheWeeklyAndAnnualMailOfAUserWithData()
 		{
 			var ann = _server.AddUser("ann").UserId;
 			var carl = _server.AddUser("carl").UserId;
-			Set("WorkTime", new { ExpectedHoursPerDay = 8, StartTime = "09:00", EndTime = "17:00" });
-			Set("Productivity.Applications", new { code = "Productive" });
-			Set("Categories", new[] { new { Id = 1, Name = "Dev", Color = "red", Tags = new[] { "dev" } } });
-			Set("Workplaces.Enabled", true);
-			Set("General.ServerUrl", "https://cyvetor.example/");
-			AddTimeline(ann, TimelineSchema.ComputerUsage, "05 09:00 17:00 Active Office", "10 09:00 18:00 Active Remote", "11 09:30 16:00 Active Office");
-			AddTimeline(ann, TimelineSchema.Applications, "10 09:00 11:00 w code");
-			AddTimeline(ann, TimelineSchema.Tags, "10 10:00 12:00 dev");
+			_server.SetSetting("WorkTime", new { ExpectedHoursPerDay = 8, StartTime = "09:00", EndTime = "17:00" });
+			_server.SetSetting("Productivity.Applications", new { code = "Productive" });
+			_server.SetSetting("Categories", new[] { new { Id = 1, Name = "Dev", Color = "red", Tags = new[] { "dev" } } });
+			_server.SetSetting("Workplaces.Enabled", true);
+			_server.SetSetting("General.ServerUrl", "https://cyvetor.example/");
+			_server.AddTimeline(ann, TimelineSchema.ComputerUsage, "05 09:00 17:00 Active Office", "10 09:00 18:00 Active Remote", "11 09:30 16:00 Active Office");
+			_server.AddTimeline(ann, TimelineSchema.Applications, "10 09:00 11:00 w code");
+			_server.AddTimeline(ann, TimelineSchema.Tags, "10 10:00 12:00 dev");
 			var type = await _server.Services.GetRequiredService<LeaveTypeDatabase>().GetAnnualLeaveType(default);
 			await _server.Services.GetRequiredService<LeaveDatabase>().SaveAsync(Leave.CreateNew(ann, type.Id, new(2025, 3, 18), new(2025, 3, 19), LeaveApprovalStatus.ApprovalNotRequired, null), default);
 			var builder = _server.Services.GetRequiredService<PersonalSummaryReportMailBuilder>();

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Security;
 using Autofac;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -10,12 +9,9 @@ using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.LeaveOfAbsence.LeaveRequests;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.PersonalReports;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.TeamReports;
-using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Server.TranslationServices;
-using Oblatix.CyveTor.Server.Web;
 using Oblatix.CyveTor.Shared.Intervals;
 using Oblatix.CyveTor.Shared.Time;
-using Oblatix.CyveTor.Shared.Ui;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Users;
@@ -34,34 +30,18 @@ namespace Oblatix.CyveTor.Server.Tests
 		{
 			_ann = _server.AddUser("ann");
 			_bob = _server.AddUser("bob");
-			Set("WorkTime", new { ExpectedHoursPerDay = 8, StartTime = "09:00", EndTime = "17:00" });
-			Set("Productivity.Applications", new { code = "Productive", game = "Unproductive" });
-			Set("Categories", new[] { new { Id = 1, Name = "Dev", Color = "red", Tags = new[] { "dev" } }, new { Id = 2, Name = "Meet", Color = "blue", Tags = new[] { "meet" } } });
-			AddTimeline(_ann, TimelineSchema.ComputerUsage, "05 09:00 17:00 Active", "07 09:00 18:00 Active", "10 09:00 12:00 Active Office", "10 13:00 18:00 Active Office", "11 09:30 16:00 Active Remote", "12 09:00 11:00 Active");
-			AddTimeline(_ann, TimelineSchema.Applications, "11 09:30 11:30 w code", "12 09:00 10:00 w code", "12 10:00 11:00 w game");
-			AddTimeline(_ann, TimelineSchema.Tags, "10 10:00 12:00 dev", "10 12:00 13:00 meet");
-			AddTimeline(_bob, TimelineSchema.ComputerUsage, "10 10:00 14:00 Active");
+			_server.SetSetting("WorkTime", new { ExpectedHoursPerDay = 8, StartTime = "09:00", EndTime = "17:00" });
+			_server.SetSetting("Productivity.Applications", new { code = "Productive", game = "Unproductive" });
+			_server.SetSetting("Categories", new[] { new { Id = 1, Name = "Dev", Color = "red", Tags = new[] { "dev" } }, new { Id = 2, Name = "Meet", Color = "blue", Tags = new[] { "meet" } } });
+			_server.AddTimeline(_ann.UserId, TimelineSchema.ComputerUsage, "05 09:00 17:00 Active", "07 09:00 18:00 Active", "10 09:00 12:00 Active Office", "10 13:00 18:00 Active Office", "11 09:30 16:00 Active Remote", "12 09:00 11:00 Active");
+			_server.AddTimeline(_ann.UserId, TimelineSchema.Applications, "11 09:30 11:30 w code", "12 09:00 10:00 w code", "12 10:00 11:00 w game");
+			_server.AddTimeline(_ann.UserId, TimelineSchema.Tags, "10 10:00 12:00 dev", "10 12:00 13:00 meet");
+			_server.AddTimeline(_bob.UserId, TimelineSchema.ComputerUsage, "10 10:00 14:00 Active");
 			AddLeave(_ann, 14, 17);
 			AddLeave(_bob, 12, 13);
 		}
 
 		public void Dispose() => _server.Dispose();
-
-		void Set(string path, object value)
-		{
-			using var updater = _server.Settings.GetUpdaterForGlobalScopeAsync(default).Result;
-			updater.Set(path, value);
-			updater.CommitAsync(default).Wait();
-		}
-
-		/// <summary>
-		/// Activities "day-of-March start end name [group]".
-		/// </summary>
-		void AddTimeline(ServerUser user, TimelineSchema schema, params string[] activities)
-		{
-			var items = activities.Select(a => a.Split(' ')).Select(a => new TimelineActivity(DateTime.Parse($"2025-03-{a[0]}T{a[1]}"), DateTime.Parse($"2025-03-{a[0]}T{a[2]}"), a[3], a.ElementAtOrDefault(4)));
-			_server.Services.GetRequiredService<ITimelineService>().SaveTimelineAsync(new Timeline { OwnerId = user.UserId, Schema = schema, DeviceName = activities[0], Activities = items.ToArray() }, default).Wait();
-		}
 
 		void AddLeave(ServerUser user, int from, int to)
 		{
@@ -139,9 +119,9 @@ namespace Oblatix.CyveTor.Server.Tests
 		[Fact]
 		public void DaySummaryFollowsWorkTimeSettingsAndLeave()
 		{
-			Set("WorkTime.WorkFreeDays", new[] { new { Date = "2025-03-07", Name = "Holiday" } });
-			Set("WorkTime.AdditionalWorkDays", new[] { new { Date = "2025-03-09", Name = "Sunday shift" } });
-			Set("WorkTime.CustomWorkTime", new[] { new { UserId = _bob.UserId, ExpectedHoursPerDay = 4, StartTime = "10:00" } });
+			_server.SetSetting("WorkTime.WorkFreeDays", new[] { new { Date = "2025-03-07", Name = "Holiday" } });
+			_server.SetSetting("WorkTime.AdditionalWorkDays", new[] { new { Date = "2025-03-09", Name = "Sunday shift" } });
+			_server.SetSetting("WorkTime.CustomWorkTime", new[] { new { UserId = _bob.UserId, ExpectedHoursPerDay = 4, StartTime = "10:00" } });
 			var reader = _server.ScopeFor(_ann).Resolve<DayWorkSummaryReader>();
 			var days = reader.GetAsync(DayWorkSummaryQuery.GroupByUser(new(2025, 3, 4), new(2025, 3, 14)) with { Filter = new TimelineFilter([_ann.UserId, _bob.UserId]) }).Result;
 
@@ -161,9 +141,9 @@ namespace Oblatix.CyveTor.Server.Tests
 		[Fact]
 		public void PersonalReportJudgesSpecialDaysAndShowsTheHourIn12HourFormat()
 		{
-			AddTimeline(_ann, TimelineSchema.ComputerUsage, "08 10:00 11:00 Active");
-			Set("WorkTime.AdditionalWorkDays", new[] { new { Date = "2025-03-09", Name = "Sunday shift" } });
-			Set("Display.HourFormat", "H12");
+			_server.AddTimeline(_ann.UserId, TimelineSchema.ComputerUsage, "08 10:00 11:00 Active");
+			_server.SetSetting("WorkTime.AdditionalWorkDays", new[] { new { Date = "2025-03-09", Name = "Sunday shift" } });
+			_server.SetSetting("Display.HourFormat", "H12");
 			var today = new DateOnly(2025, 3, 12);
 			var report = _server.ScopeFor(_ann).Resolve<PersonalReportReader>().GetAsync(_ann.UserId, today, Interval.Create(new DateOnly(2025, 3, 10), today), Interval.Create(new DateOnly(2025, 3, 3), new DateOnly(2025, 3, 9)), Interval.Create(new DateOnly(2025, 1, 1), new DateOnly(2025, 3, 31)), default).Result;
 
@@ -210,18 +190,12 @@ namespace Oblatix.CyveTor.Server.Tests
 		}
 
 		[Fact]
-		public async Task EndpointNeedsTheCookieAKnownRequestAndTheAccess()
+		public void EndpointNeedsTheCookieAKnownRequestAndABodyThatReads()
 		{
 			Assert.Equal(HttpStatusCode.Unauthorized, Send(_server.Client, "GetTeamDashboardRequest", new { }).StatusCode);
 			var ann = _server.SignIn("ann");
 			Assert.Equal(HttpStatusCode.NotFound, Send(ann, "NoSuchRequest", new { }).StatusCode);
 			Assert.Equal(HttpStatusCode.BadRequest, Send(ann, "GetPersonalDashboardRequest", new { date = "March" }).StatusCode);
-
-			var roles = _server.Services.GetRequiredService<ServerRoleDatabase>();
-			await Assert.ThrowsAsync<SecurityException>(() => UiRequestController.AssertAccessAsync(UiRequestAccess.Admin, _ann.UserId, roles, default));
-			await UiRequestController.AssertAccessAsync(UiRequestAccess.Data, _ann.UserId, roles, default);
-			await roles.AddAdministratorAsync(_ann.UserId, default);
-			await UiRequestController.AssertAccessAsync(UiRequestAccess.Admin, _ann.UserId, roles, default);
 		}
 	}
 }

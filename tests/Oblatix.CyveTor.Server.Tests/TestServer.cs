@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Oblatix.CyveTor.Server.Authentication.CyveTor;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
+using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Users;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Shared;
@@ -80,6 +81,22 @@ namespace Oblatix.CyveTor.Server.Tests
 			return scope;
 		}
 
+		public void SetSetting(string path, object value)
+		{
+			using var updater = Settings.GetUpdaterForGlobalScopeAsync(default).Result;
+			updater.Set(path, value);
+			updater.CommitAsync(default).Wait();
+		}
+
+		/// <summary>
+		/// Activities "day-of-March start end name [group]"; the first one's text names the device.
+		/// </summary>
+		public void AddTimeline(int userId, TimelineSchema schema, params string[] activities)
+		{
+			var items = activities.Select(a => a.Split(' ')).Select(a => new TimelineActivity(DateTime.Parse($"2025-03-{a[0]}T{a[1]}"), DateTime.Parse($"2025-03-{a[0]}T{a[2]}"), a[3], a.ElementAtOrDefault(4)));
+			Services.GetRequiredService<ITimelineService>().SaveTimelineAsync(new Timeline { OwnerId = userId, Schema = schema, DeviceName = activities[0], Activities = items.ToArray() }, default).Wait();
+		}
+
 		public string ReadLog()
 		{
 			return string.Concat(Directory.GetFiles(Settings.GetSnapshot().LogsDir()).Select(File.ReadAllText));
@@ -119,9 +136,8 @@ namespace Oblatix.CyveTor.Server.Tests
 		public string SignalAndReadRest(string signal)
 		{
 			Process.Start("kill", ["-" + signal, _process.Id.ToString()]).WaitForExit();
-			var rest = _process.StandardOutput.ReadToEnd();
-			_process.WaitForExit(60000);
-			return rest;
+			var rest = _process.StandardOutput.ReadToEndAsync();
+			return rest.Wait(TimeSpan.FromSeconds(60)) ? rest.Result : throw new TimeoutException("The server did not stop.");
 		}
 
 		public void Dispose()

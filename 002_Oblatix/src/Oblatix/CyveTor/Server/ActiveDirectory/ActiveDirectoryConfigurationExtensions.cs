@@ -8,7 +8,7 @@ namespace Oblatix.CyveTor.Server.ActiveDirectory
   {
     public static ContainerBuilder RegisterActiveDirectory(this ContainerBuilder builder)
     {
-      // Outside Windows nothing is registered, so resolving IActiveDirectoryApi there fails.
+      // Outside Windows the directory stand-in (UsersModule) serves IActiveDirectoryApi.
       if (OperatingSystem.IsWindows())
       {
         builder.RegisterType<WindowsActiveDirectoryApi>().As<IActiveDirectoryApi>().SingleInstance();

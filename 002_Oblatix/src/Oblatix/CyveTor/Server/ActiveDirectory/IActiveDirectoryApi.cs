@@ -8,7 +8,7 @@ namespace Oblatix.CyveTor.Server.ActiveDirectory
 	public interface IActiveDirectoryApi
 	{
 		/// <summary>
-		/// The users of the group, members of its nested groups included; null for an unknown group.
+		/// The users of the group; null for an unknown group.
 		/// </summary>
 		[CanBeNull]
 		WindowsUser[] GetGroupMembers([NotNull] string groupId);

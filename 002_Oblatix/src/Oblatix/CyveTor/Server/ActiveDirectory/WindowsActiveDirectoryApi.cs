@@ -1,6 +1,5 @@
 using System.DirectoryServices.AccountManagement;
 using System.Runtime.Versioning;
-using System.Security.Principal;
 using Oblatix.CyveTor.Server.Users;
 
 namespace Oblatix.CyveTor.Server.ActiveDirectory
@@ -15,9 +14,7 @@ namespace Oblatix.CyveTor.Server.ActiveDirectory
 		{
 			using var context = new PrincipalContext(ContextType.Domain);
 			using var group = GroupPrincipal.FindByIdentity(context, groupId);
-			return group?.GetMembers(true).OfType<UserPrincipal>()
-				.Select(user => new WindowsUser(user.Sid.Value, user.Sid.Translate(typeof(NTAccount)).Value, user.SamAccountName, user.GivenName, user.Surname, user.EmailAddress))
-				.ToArray();
+			return group?.GetMembers(true).OfType<UserPrincipal>().Select(WindowsUserFinder.Create).ToArray();
 		}
 	}
 }

@@ -63,6 +63,11 @@ public class WindowsUserFinder : IWindowsUserFinder
 	{
 		using var context = new PrincipalContext(ContextType.Domain);
 		using var user = UserPrincipal.FindByIdentity(context, identityType, value);
-		return user == null ? null : new WindowsUser(user.Sid.Value, user.Sid.Translate(typeof(NTAccount)).Value, user.SamAccountName, user.GivenName, user.Surname, user.EmailAddress);
+		return user == null ? null : Create(user);
+	}
+
+	internal static WindowsUser Create(UserPrincipal user)
+	{
+		return new WindowsUser(user.Sid.Value, user.Sid.Translate(typeof(NTAccount)).Value, user.SamAccountName, user.GivenName, user.Surname, user.EmailAddress);
 	}
 }

@@ -22,11 +22,14 @@ public partial class UserService
 	/// </summary>
 	private Dictionary<int, string> WindowsUsers { get; } = [];
 
+	/// <summary>
+	/// Held while a new user takes a licence seat, so that no two take the last one.
+	/// </summary>
+	private const string SeatLockKey = "licence seats";
+
 	private bool AllowedForUser(ServerUser user, int currentUserId, ServerUserOperation operation)
 	{
-		var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
-		var hasValidLicense = HasUserCapacityAsync(CancellationToken.None).GetAwaiter().GetResult();
-		return new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, hasValidLicense)).GetAllowedOperations(user).Contains(operation);
+		return CanUserPerformOperationAsync(currentUserId, user, operation, CancellationToken.None).GetAwaiter().GetResult();
 	}
 
 	/// <summary>

@@ -65,6 +65,7 @@ public partial class UserService : IUserService
         }
 
         var lockSecret = TripleDesCipher.Encrypt(user.LockSecret);
+        using var seatLock = await _getOrCreateUserLock.LockAsync(SeatLockKey, cancellationToken).ConfigureAwait(false);
         var isUserCountBelowLicenseLimit = await HasUserCapacityAsync(cancellationToken).ConfigureAwait(false);
         var serverUser = ServerUser.CreateNew(
             "CyveTor",

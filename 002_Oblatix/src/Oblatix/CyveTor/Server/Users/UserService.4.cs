@@ -44,6 +44,7 @@ public partial class UserService : IUserService
                 }
 
                 using (Profiler.Task("CreateUser"))
+                using (await _getOrCreateUserLock.LockAsync(SeatLockKey, cancellationToken).ConfigureAwait(false))
                 {
                     // Fetching details may take up to ten seconds while the per-user lock is held.
                     var userDetails = await userSource.GetUserDetailsAsync(TimeSpan.FromSeconds(10), cancellationToken);

@@ -61,7 +61,7 @@ public partial class UserService(
 	private readonly TagCombinationListDatabase _tagCombinationListDatabase = tagCombinationListDatabase;
 	private readonly AnnualLeaveDatabase _annualLeaveDatabase = annualLeaveDatabase;
 	private readonly AssignmentUpdaterFactory _assignmentUpdaterFactory = assignmentUpdaterFactory;
-	private readonly AsyncLockWithKey _getOrCreateUserLock = new(true);
+	private static readonly AsyncLockWithKey _getOrCreateUserLock = new(true);
 	private readonly LicenseInfoProvider _licenseReader = serviceProvider.GetRequiredService<LicenseInfoProvider>();
 
 	public bool CanEditUsers => true;

@@ -56,7 +56,7 @@ namespace Oblatix.CyveTor.Server.Web
 		/// User and Data: the signed-in user (a Data request's handler works on the user's own
 		/// data); Admin: a member of the administrators' role.
 		/// </summary>
-		internal static async Task AssertAccessAsync(UiRequestAccess access, int userId, [NotNull] ServerRoleDatabase serverRoleDatabase, CancellationToken cancellationToken)
+		static async Task AssertAccessAsync(UiRequestAccess access, int userId, [NotNull] ServerRoleDatabase serverRoleDatabase, CancellationToken cancellationToken)
 		{
 			if (access == UiRequestAccess.Admin && !(await serverRoleDatabase.GetRolesOfUserAsync(userId, cancellationToken).ConfigureAwait(false)).Any(r => r.IsAdministrators))
 			{

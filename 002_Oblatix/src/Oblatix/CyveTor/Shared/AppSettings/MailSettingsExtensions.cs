@@ -20,7 +20,7 @@ namespace Oblatix.CyveTor.Shared.AppSettings
 		[NotNull]
 		public static string GetActualServerUrl([NotNull] this IGlobalAppSettingsSnapshot snapshot)
 		{
-			return snapshot.Get("General.ServerUrl", (snapshot.Configuration["urls"] ?? "http://127.0.0.1:5000").Split(';')[0]);
+			return snapshot.Get("General.ServerUrl", snapshot.Configuration["urls"]?.Split(';')[0]);
 		}
 	}
 }

@@ -2,7 +2,7 @@ namespace Oblatix.CyveTor.Shared.Ui
 {
 	/// <summary>
 	/// Who may send a UI request: User any signed-in user, Data a signed-in user on that user's own
-	/// data (a UserId in the request must be the user's), Admin an administrator.
+	/// data, Admin an administrator.
 	/// </summary>
 	public enum UiRequestAccess
 	{
