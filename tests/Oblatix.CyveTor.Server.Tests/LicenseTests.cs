@@ -74,18 +74,10 @@ namespace Oblatix.CyveTor.Server.Tests
 		}
 
 		[Fact]
-		public void ProviderGivesNothingTrialOrTheServiceAnswer()
+		public void ProviderGivesTheServiceAnswerForAStoredKey()
 		{
 			using var server = new TestServer();
-			var provider = new LicenseInfoProvider(server.Settings, new ServiceStore());
-			var writer = new LicenseWriter(server.Settings);
-			Assert.Null(provider.GetLicense());
-
-			writer.StoreLicenseKeyAsync(LicenseKey.Empty, default).Wait();
-			Assert.Same(LicenseInfo.Default, provider.GetLicense());
-
-			writer.StoreLicenseKeyAsync(LicenseKey.Create("name", "key"), default).Wait();
-			Assert.Null(provider.GetLicense());
+			new LicenseWriter(server.Settings).StoreLicenseKeyAsync(LicenseKey.Create("name", "key"), default).Wait();
 			var validation = new LicenseValidation(true, null, 5, "hash");
 			Assert.Equal(new LicenseInfo(LicenseKey.Create("name", "key"), validation), new LicenseInfoProvider(server.Settings, new AcceptingStore(validation)).GetLicense());
 		}

@@ -30,6 +30,7 @@ namespace Oblatix.CyveTor.Server.Tests
 			Assert.Contains("Interactive: ", log);
 			Assert.Contains("Host environment type: Console", log);
 			Assert.Contains("Application stopped.", log);
+			Assert.Single(Directory.GetFiles(Path.Combine(dataDir, "keys")));
 		}
 
 		[Fact]

@@ -20,7 +20,7 @@ namespace Oblatix.CyveTor.Server.Tests
 {
 	/// <summary>
 	/// Starts the server as Program does, on 127.0.0.1 with a free port and a temporary data
-	/// directory; Services is the program's container on the same data directory.
+	/// directory; Services is a container built as the program builds it, on the same data directory.
 	/// </summary>
 	public sealed class TestServer : IDisposable
 	{
@@ -119,8 +119,9 @@ namespace Oblatix.CyveTor.Server.Tests
 	{
 		public ServerProcess(string dataDir, params string[] args)
 		{
-			var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-			foreach (var arg in new[] { typeof(Program).Assembly.Location, "--urls", "http://127.0.0.1:0", "--data-dir", dataDir }.Concat(args))
+			// The data directory is given relative to the directory of the start.
+			var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(dataDir) };
+			foreach (var arg in new[] { typeof(Program).Assembly.Location, "--urls", "http://127.0.0.1:0", "--data-dir", Path.GetFileName(dataDir) }.Concat(args))
 			{
 				info.ArgumentList.Add(arg);
 			}

@@ -2,6 +2,7 @@ using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Server.Helpers.JsonDatabase;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Timelines.Locking;
@@ -98,7 +99,7 @@ namespace Oblatix.CyveTor.Server.Tests
 		static Shared.Users.ServerUser AddEditor(TestServer server, string userName)
 		{
 			var user = server.AddUser(userName);
-			server.Services.GetRequiredService<ServerRoleDatabase>().SaveAsync(new ServerRole { Name = userName, Operations = [Operation.EditTimelines], UserIds = [user.UserId] }, default).Wait();
+			new JsonDatabase<ServerRole>(server.Settings, "server-roles").SaveAsync(new ServerRole { Id = 10 + user.UserId, Name = userName, Operations = [Operation.EditTimelines], UserIds = [user.UserId] }, r => r.Id, (r, id) => r, default).Wait();
 			return user;
 		}
 

@@ -12,7 +12,7 @@ namespace Oblatix.CyveTor.Server
 
 		public static void Initialize([NotNull] GlobalAppSettings appSettings)
 		{
-			RootDir = Path.GetFullPath(appSettings.Configuration["WebRootDir"] ?? Path.Combine(AppContext.BaseDirectory, "wwwroot"));
+			RootDir = Path.Combine(AppContext.BaseDirectory, "wwwroot");
 		}
 	}
 }

@@ -17,6 +17,14 @@ namespace Oblatix.CyveTor.Shared.AppSettings
 				.AddJsonFile("appsettings.json", optional: true)
 				.AddCommandLine(arguments.SettingsArgs, SwitchMappings)
 				.Build();
+			// Relative paths are taken from the directory of the start, before it changes.
+			foreach (var key in new[] { "DataDir", "LogsDir", "DirectoryFile" })
+			{
+				if (Configuration[key] is { } path)
+				{
+					Configuration[key] = Path.GetFullPath(path);
+				}
+			}
 		}
 
 		[NotNull]

@@ -43,7 +43,7 @@ namespace Oblatix.CyveTor.Server.Authentication.CyveTor
 			var user = (await userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, context.RequestAborted).ConfigureAwait(false))
 				.FirstOrDefault(u => u.UserType == UserType && string.Equals(u.Username, request.UserName, StringComparison.OrdinalIgnoreCase));
 			// A locked account has no password until it is unlocked.
-			if (user == null || user.LockSecret != null || request.Password == null || !passwordHasher.VerifyPassword(user.Password, request.Password))
+			if (user == null || request.Password == null || !passwordHasher.VerifyPassword(user.Password, request.Password))
 			{
 				return Results.Unauthorized();
 			}

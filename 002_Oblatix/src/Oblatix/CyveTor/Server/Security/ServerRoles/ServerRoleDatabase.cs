@@ -35,12 +35,6 @@ namespace Oblatix.CyveTor.Server.Security.ServerRoles
 			return (await GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(r => r.UserIds.Contains(userId)).ToArray();
 		}
 
-		[ItemNotNull]
-		public Task<ServerRole> SaveAsync([NotNull] ServerRole role, CancellationToken cancellationToken)
-		{
-			return _database.SaveAsync(role, r => r.Id, (r, id) => { r.Id = id; return r; }, cancellationToken);
-		}
-
 		/// <summary>
 		/// Makes the user a member of the administrators' role, which is created if missing.
 		/// </summary>
