@@ -579,7 +579,14 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence
             var leaves = await _leaveDatabase.GetAllAsync(CancellationToken.None).ConfigureAwait(false);
             foreach (var leave in leaves.Where(l => l.ApproverId is { } approverId && !userIds.Contains(approverId)))
             {
-                await _leaveDatabase.SaveAsync(leave with { ApproverId = null }, CancellationToken.None).ConfigureAwait(false);
+                // Under the owner's lock and on the leave as stored then, so no other change is lost.
+                using (await _updateLockWithKey.LockAsync(leave.UserId.ToString(), CancellationToken.None).ConfigureAwait(false))
+                {
+                    if (await _leaveDatabase.GetAsync(leave.Id, CancellationToken.None).ConfigureAwait(false) is { } stored)
+                    {
+                        await _leaveDatabase.SaveAsync(stored with { ApproverId = null }, CancellationToken.None).ConfigureAwait(false);
+                    }
+                }
             }
         }
     }

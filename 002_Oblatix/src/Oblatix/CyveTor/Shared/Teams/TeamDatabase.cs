@@ -50,7 +50,7 @@ namespace Oblatix.CyveTor.Shared.Teams
 		}
 
 		/// <summary>
-		/// Teams (stored as projects) keep no members whose user is gone or marked as deleted.
+		/// Teams keep no members whose user is gone or marked as deleted.
 		/// </summary>
 		public async Task UpdateProjectsCreatedByDeletedUser(CancellationToken cancellationToken)
 		{

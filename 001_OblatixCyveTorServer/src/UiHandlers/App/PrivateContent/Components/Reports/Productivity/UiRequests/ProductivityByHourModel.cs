@@ -20,6 +20,6 @@ public record ProductivityByHourModel(ProductivityByHourSeries[] ChartData, int[
 			productivityTypeNames.Select(n => new ProductivityByHourSeries(
 				n.Name,
 				Enumerable.Range(0, 24).Select(hour => times.Where(t => t.Group == n.ProductivityType && t.Hour == hour).Sum(t => (int)t.TotalTime) / 3600m).ToArray())).ToArray(),
-			Enumerable.Range(0, 24).Select(hour => hour + dayStartShift.Hours).ToArray());
+			Enumerable.Range(0, 24).Select(hour => (hour + dayStartShift.Hours) % 24).ToArray());
 	}
 }
