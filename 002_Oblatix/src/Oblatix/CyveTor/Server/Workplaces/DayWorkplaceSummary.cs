@@ -28,7 +28,7 @@ namespace Oblatix.CyveTor.Server.Workplaces
 		{
 			var active = (await filter.GetActivitiesAsync(timelineService, TimelineSchema.ComputerUsage, cancellationToken).ConfigureAwait(false))
 				.Where(a => a.Activity.Name == DayWorkSummaryReader.ActiveActivityName)
-				.ToArray();
+				.ToLookup(a => (a.UserId, a.Activity.Group), a => a.Activity);
 			foreach (var userId in filter.UserIds.Distinct())
 			{
 				foreach (var date in from.Through(to))
@@ -44,7 +44,7 @@ namespace Oblatix.CyveTor.Server.Workplaces
 
 			WorkplaceTime GetTime(int userId, DateOnly date, string workplace)
 			{
-				var time = DayWorkSummaryReader.Length(DayWorkSummaryReader.Merge(active.Where(a => a.UserId == userId && a.Activity.Group == workplace).Select(a => a.Activity), date));
+				var time = DayWorkSummaryReader.Length(DayWorkSummaryReader.Merge(active[(userId, workplace)], date));
 				return time == TimeSpanSeconds.Zero ? null : new WorkplaceTime(time);
 			}
 		}

@@ -14,13 +14,17 @@ namespace Oblatix.CyveTor.Shared.AsyncHelpers
 		}
 
 		/// <summary>
-		/// Waits for the key's lock; disposing the result releases it.
+		/// Waits for the key's lock, at most for the timeout when one is given (else a
+		/// TimeoutException); disposing the result releases it.
 		/// </summary>
 		[ItemNotNull]
-		public async Task<IDisposable> LockAsync([NotNull] string key, CancellationToken cancellationToken)
+		public async Task<IDisposable> LockAsync([NotNull] string key, CancellationToken cancellationToken, TimeSpan? timeout = null)
 		{
 			var semaphore = _locks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
-			await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
+			if (!await semaphore.WaitAsync(timeout ?? Timeout.InfiniteTimeSpan, cancellationToken).ConfigureAwait(false))
+			{
+				throw new TimeoutException($"{key} stayed locked for {timeout}.");
+			}
 			return new Releaser(semaphore, _throwWhenDisposed);
 		}
 

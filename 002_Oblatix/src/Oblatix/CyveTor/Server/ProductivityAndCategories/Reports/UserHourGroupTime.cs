@@ -19,7 +19,9 @@ namespace Oblatix.CyveTor.Server.ProductivityAndCategories.Reports
 		public static UserHourGroupTime<T>[] Create<T>([NotNull] IEnumerable<(int UserId, TimelineActivity Activity, T Group)> activities, DateOnly from, DateOnly to)
 		{
 			var seconds = new Dictionary<(int UserId, DateOnly Date, int Hour, T Group), double>();
-			foreach (var (userId, activity, group) in activities)
+			var periodStart = from.ToDateTime(TimeOnly.MinValue);
+			var periodEnd = to.AddDays(1).ToDateTime(TimeOnly.MinValue);
+			foreach (var (userId, activity, group) in activities.Where(a => a.Activity.End > periodStart && a.Activity.Start < periodEnd))
 			{
 				for (var start = activity.Start; start < activity.End;)
 				{

@@ -1,4 +1,4 @@
-using System.Collections.Concurrent;
+using Oblatix.CyveTor.Shared.AsyncHelpers;
 
 namespace Oblatix.CyveTor.Shared.Timelines.Locking
 {
@@ -8,21 +8,11 @@ namespace Oblatix.CyveTor.Shared.Timelines.Locking
 	public class TimelineLockService
 	{
 		[ItemNotNull]
-		public async Task<IDisposable> LockTimelineForUpdateAsync([NotNull] string timelineKey, TimeSpan timeout, CancellationToken cancellationToken)
+		public Task<IDisposable> LockTimelineForUpdateAsync([NotNull] string timelineKey, TimeSpan timeout, CancellationToken cancellationToken)
 		{
-			var timelineLock = _locks.GetOrAdd(timelineKey, _ => new SemaphoreSlim(1, 1));
-			if (!await timelineLock.WaitAsync(timeout, cancellationToken).ConfigureAwait(false))
-			{
-				throw new TimeoutException($"Timeline {timelineKey} stayed locked for {timeout}.");
-			}
-			return new Lock(timelineLock);
+			return _locks.LockAsync(timelineKey, cancellationToken, timeout);
 		}
 
-		sealed class Lock(SemaphoreSlim timelineLock) : IDisposable
-		{
-			public void Dispose() => timelineLock.Release();
-		}
-
-		readonly ConcurrentDictionary<string, SemaphoreSlim> _locks = new();
+		readonly AsyncLockWithKey _locks = new(throwWhenDisposed: false);
 	}
 }

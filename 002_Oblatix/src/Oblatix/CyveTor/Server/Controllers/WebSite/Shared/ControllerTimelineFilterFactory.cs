@@ -16,8 +16,14 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Shared
 		[ItemNotNull]
 		public async Task<(int UserId, TimelineActivity Activity)[]> GetActivitiesAsync([NotNull] ITimelineService timelineService, [NotNull] TimelineSchema schema, CancellationToken cancellationToken)
 		{
-			return (await timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false))
-				.Where(t => t.Schema.Type.Name == schema.Type.Name && UserIds.Contains(t.OwnerId))
+			return GetActivities(await timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false), schema);
+		}
+
+		[NotNull]
+		public (int UserId, TimelineActivity Activity)[] GetActivities([NotNull] IEnumerable<Timeline> timelines, [NotNull] TimelineSchema schema)
+		{
+			return timelines
+				.Where(t => t.Schema == schema && UserIds.Contains(t.OwnerId))
 				.SelectMany(t => t.Activities.Select(a => (t.OwnerId, a)))
 				.ToArray();
 		}

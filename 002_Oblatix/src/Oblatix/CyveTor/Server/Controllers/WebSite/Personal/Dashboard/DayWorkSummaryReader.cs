@@ -1,3 +1,4 @@
+using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Helpers;
@@ -23,8 +24,9 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Personal.Dashboard
 		{
 			var snapshot = appSettings.GetSnapshot();
 			var workTime = snapshot.GetWorkTime();
-			var usage = await query.Filter.GetActivitiesAsync(timelineService, TimelineSchema.ComputerUsage, cancellationToken).ConfigureAwait(false);
-			var tags = await query.Filter.GetActivitiesAsync(timelineService, TimelineSchema.Tags, cancellationToken).ConfigureAwait(false);
+			var timelines = await timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
+			var usage = query.Filter.GetActivities(timelines, TimelineSchema.ComputerUsage);
+			var tags = query.Filter.GetActivities(timelines, TimelineSchema.Tags);
 			var leaves = await leaveService.GetAsync(new LeaveQuery(query.Filter.UserIds, query.From, query.To, true), cancellationToken).ConfigureAwait(false);
 			var leaveTypes = await leaveTypeDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
 
@@ -44,6 +46,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Personal.Dashboard
 					var activeTime = Merge(active, date);
 					var taggedTime = Merge(tagged, date);
 					var all = Merge(active.Concat(tagged), date);
+					var dayWorkTime = Length(all);
 					var leave = leaves.FirstOrDefault(l => l.UserId == userId && l.From <= date && date <= l.To);
 					return new DayWorkSummary
 					{
@@ -54,10 +57,10 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Personal.Dashboard
 						ExpectedStart = userWorkTime.StartTime,
 						ExpectedEnd = userWorkTime.EndTime,
 						ActiveTime = Length(activeTime),
-						WorkTime = Length(all),
+						WorkTime = dayWorkTime,
 						DayDuration = Span(all),
 						ComputerUsageDayDuration = Span(activeTime),
-						UntaggedTime = Length(all) - Length(taggedTime),
+						UntaggedTime = dayWorkTime - Length(taggedTime),
 						ExpectedWorkDayTime = new TimeSpanSeconds((int)((userWorkTime.ExpectedHoursPerDay ?? 0) * 3600)),
 						IsWeekend = !userWorkTime.WeekDays.Contains(date.DayOfWeek),
 						WorkFreeDay = workTime.WorkFreeDays.FirstOrDefault(d => d.Date == date),
@@ -75,11 +78,9 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Personal.Dashboard
 		/// </summary>
 		public async Task<DateOnly?> GetFirstActivityDateAsync(int userId, CancellationToken cancellationToken)
 		{
-			var timelines = await timelineService.GetUserTimelinesAsync(userId, cancellationToken).ConfigureAwait(false);
-			return timelines.Where(t => t.Schema.Type.Name == TimelineSchema.ComputerUsage.Type.Name)
-				.SelectMany(t => t.Activities)
-				.Where(a => a.Name == ActiveActivityName)
-				.Select(a => (DateOnly?)a.Start.ToDateOnly())
+			return (await new TimelineFilter([userId]).GetActivitiesAsync(timelineService, TimelineSchema.ComputerUsage, cancellationToken).ConfigureAwait(false))
+				.Where(a => a.Activity.Name == ActiveActivityName)
+				.Select(a => (DateOnly?)a.Activity.Start.ToDateOnly())
 				.Min();
 		}
 
