@@ -8,13 +8,13 @@ namespace Oblatix.CyveTor.Shared
 		[NotNull]
 		public static string DataDir([NotNull] this IGlobalAppSettingsSnapshot snapshot)
 		{
-			return Path.GetFullPath(snapshot.Configuration["DataDir"] ?? Path.Combine(AppContext.BaseDirectory, "data"));
+			return snapshot.Configuration["DataDir"] ?? Path.Combine(AppContext.BaseDirectory, "data");
 		}
 
 		[NotNull]
 		public static string LogsDir([NotNull] this IGlobalAppSettingsSnapshot snapshot)
 		{
-			return Path.GetFullPath(snapshot.Configuration["LogsDir"] ?? Path.Combine(snapshot.DataDir(), "logs"));
+			return snapshot.Configuration["LogsDir"] ?? Path.Combine(snapshot.DataDir(), "logs");
 		}
 
 		public static DateTime? MinActivityDate([NotNull] this IGlobalAppSettingsSnapshot snapshot)

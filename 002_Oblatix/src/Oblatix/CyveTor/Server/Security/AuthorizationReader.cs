@@ -42,15 +42,7 @@ namespace Oblatix.CyveTor.Server.Security
 		public async Task<ServerUser[]> GetTargetUsersForOperationAsync([NotNull] AuthorizationUser user, Operation operation, [NotNull] IEnumerable<ServerUser> users, CancellationToken cancellationToken)
 		{
 			var token = await CreateAuthorizationTokenAsync(user, cancellationToken).ConfigureAwait(false);
-			var targets = new List<ServerUser>();
-			foreach (var target in users)
-			{
-				if (await IsAuthorizedAsync(token, target.UserId, operation, cancellationToken).ConfigureAwait(false))
-				{
-					targets.Add(target);
-				}
-			}
-			return targets.ToArray();
+			return token.IsAuthorized(operation) ? users.ToArray() : [];
 		}
 
 		readonly ServerRoleDatabase _serverRoleDatabase;

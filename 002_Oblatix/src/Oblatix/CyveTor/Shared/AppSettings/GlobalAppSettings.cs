@@ -33,7 +33,7 @@ namespace Oblatix.CyveTor.Shared.AppSettings
 		[NotNull]
 		public IGlobalAppSettingsSnapshot GetSnapshot()
 		{
-			return new GlobalAppSettingsSnapshot(Configuration, ReadScope(SettingsScopes.Global));
+			return new GlobalAppSettingsSnapshot(Configuration, () => ReadScope(SettingsScopes.Global));
 		}
 
 		[NotNull]
@@ -83,12 +83,7 @@ namespace Oblatix.CyveTor.Shared.AppSettings
 
 		string GetScopePath(string scope)
 		{
-			return Path.Combine(GetSnapshotForConfiguration().DataDir(), "settings", scope + ".json");
-		}
-
-		IGlobalAppSettingsSnapshot GetSnapshotForConfiguration()
-		{
-			return new GlobalAppSettingsSnapshot(Configuration, new JObject());
+			return Path.Combine(GetSnapshot().DataDir(), "settings", scope + ".json");
 		}
 
 		static readonly Dictionary<string, string> SwitchMappings = new()

@@ -17,14 +17,19 @@ namespace Oblatix.CyveTor.Shared.AppSettings
 
 	internal class GlobalAppSettingsSnapshot : IGlobalAppSettingsSnapshot
 	{
-		public GlobalAppSettingsSnapshot([NotNull] IConfiguration configuration, [NotNull] JObject values)
+		/// <summary>
+		/// The stored settings are read when first asked for.
+		/// </summary>
+		public GlobalAppSettingsSnapshot([NotNull] IConfiguration configuration, [NotNull] Func<JObject> readValues)
 		{
 			Configuration = configuration;
-			Values = values;
+			_values = new Lazy<JObject>(readValues);
 		}
 
 		public IConfiguration Configuration { get; }
 
-		public JObject Values { get; }
+		public JObject Values => _values.Value;
+
+		readonly Lazy<JObject> _values;
 	}
 }

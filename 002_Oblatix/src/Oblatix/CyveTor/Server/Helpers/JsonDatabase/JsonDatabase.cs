@@ -1,7 +1,7 @@
-using System.Collections.Concurrent;
 using Newtonsoft.Json;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.AsyncHelpers;
 
 namespace Oblatix.CyveTor.Server.Helpers.JsonDatabase
 {
@@ -29,22 +29,18 @@ namespace Oblatix.CyveTor.Server.Helpers.JsonDatabase
 		public async Task<TResult> UpdateAsync<TResult>([NotNull] Func<List<T>, TResult> change, CancellationToken cancellationToken, bool write = true)
 		{
 			var path = Path.Combine(_appSettings.GetSnapshot().DataDir(), "db", _name + ".json");
-			var fileLock = Locks.GetOrAdd(path, _ => new SemaphoreSlim(1, 1));
-			await fileLock.WaitAsync(cancellationToken).ConfigureAwait(false);
-			try
+			using (await Locks.LockAsync(path, cancellationToken).ConfigureAwait(false))
 			{
-				var items = File.Exists(path) ? JsonConvert.DeserializeObject<List<T>>(await File.ReadAllTextAsync(path, CancellationToken.None).ConfigureAwait(false)) : [];
+				var text = File.Exists(path) ? await File.ReadAllTextAsync(path, CancellationToken.None).ConfigureAwait(false) : null;
+				var items = text == null ? [] : JsonConvert.DeserializeObject<List<T>>(text);
 				var result = change(items);
-				if (write)
+				// Written only when the change changed something.
+				if (write && JsonConvert.SerializeObject(items, Formatting.Indented) is var changed && changed != text)
 				{
 					Directory.CreateDirectory(Path.GetDirectoryName(path));
-					await File.WriteAllTextAsync(path, JsonConvert.SerializeObject(items, Formatting.Indented), CancellationToken.None).ConfigureAwait(false);
+					await File.WriteAllTextAsync(path, changed, CancellationToken.None).ConfigureAwait(false);
 				}
 				return result;
-			}
-			finally
-			{
-				fileLock.Release();
 			}
 		}
 
@@ -82,7 +78,7 @@ namespace Oblatix.CyveTor.Server.Helpers.JsonDatabase
 			return UpdateAsync(items => items.RemoveAll(match), cancellationToken);
 		}
 
-		static readonly ConcurrentDictionary<string, SemaphoreSlim> Locks = new();
+		static readonly AsyncLockWithKey Locks = new(throwWhenDisposed: false);
 		readonly GlobalAppSettings _appSettings;
 		readonly string _name;
 	}
