@@ -28,7 +28,7 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence
 				var annualLeaveType = types.FirstOrDefault(t => t.NameTranslationKey == AnnualLeaveTranslationKey);
 				if (annualLeaveType == null)
 				{
-					types.Add(annualLeaveType = new LeaveType(types.Select(t => t.Id).DefaultIfEmpty().Max() + 1, "Annual leave", AnnualLeaveTranslationKey, "#4caf50"));
+					types.Add(annualLeaveType = new LeaveType(JsonDatabase<LeaveType>.NextId(types, t => t.Id), "Annual leave", AnnualLeaveTranslationKey, "#4caf50"));
 				}
 				return annualLeaveType;
 			}, cancellationToken);

@@ -97,7 +97,7 @@ namespace Oblatix.CyveTor.Shared.Users
 					var index = items.FindIndex(i => i.UserId == user.UserId);
 					if (user.UserId == 0)
 					{
-						user.UserId = items.Select(i => i.UserId).DefaultIfEmpty().Max() + 1;
+						user.UserId = JsonDatabase<ServerUser>.NextId(items, i => i.UserId);
 						items.Add(user);
 					}
 					else if (index >= 0)

@@ -54,7 +54,7 @@ namespace Oblatix.CyveTor.Server.Helpers.JsonDatabase
 				var id = getId(item);
 				if (id == 0)
 				{
-					item = withId(item, items.Count == 0 ? 1 : items.Max(getId) + 1);
+					item = withId(item, NextId(items, getId));
 					items.Add(item);
 				}
 				else
@@ -71,6 +71,14 @@ namespace Oblatix.CyveTor.Server.Helpers.JsonDatabase
 				}
 				return item;
 			}, cancellationToken);
+		}
+
+		/// <summary>
+		/// One more than the greatest id stored; 1 for none.
+		/// </summary>
+		public static int NextId([NotNull] IEnumerable<T> items, [NotNull] Func<T, int> getId)
+		{
+			return items.Select(getId).DefaultIfEmpty().Max() + 1;
 		}
 
 		public Task<int> DeleteAsync([NotNull] Predicate<T> match, CancellationToken cancellationToken)

@@ -45,7 +45,7 @@ namespace Oblatix.CyveTor.Server.Security.ServerRoles
 				var administrators = roles.FirstOrDefault(r => r.IsAdministrators);
 				if (administrators == null)
 				{
-					roles.Add(administrators = new ServerRole { Id = roles.Select(r => r.Id).DefaultIfEmpty().Max() + 1, Name = "Administrators", IsAdministrators = true });
+					roles.Add(administrators = new ServerRole { Id = JsonDatabase<ServerRole>.NextId(roles, r => r.Id), Name = "Administrators", IsAdministrators = true });
 				}
 				administrators.UserIds = administrators.UserIds.Append(userId).Distinct().ToArray();
 				return administrators;
