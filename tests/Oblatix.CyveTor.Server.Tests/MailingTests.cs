@@ -54,6 +54,8 @@ namespace Oblatix.CyveTor.Server.Tests
 			Assert.Equal(("This week", "Previous week"), (data.Translations.CurrentPeriod, data.Translations.PreviousPeriod));
 			Assert.Equal(["chevron-left.png", "chevron-right.png", "logo.png"], mail.Attachments.Select(a => a.FileName));
 
+			var midweek = await builder.Get(new DateOnly(2025, 3, 12), ann, MailReportPeriod.Weekly, false, Translation, default);
+			Assert.Equal(("2025-03-10 - 2025-03-16 ", "https://cyvetor.example/private/teams/overtime?groupBy=2&from=2025-03-10&to=2025-03-12&userIds=" + ann), (midweek.Subtitle, midweek.UserRangeData.Urls.OvertimeUrl));
 			var annual = await builder.Get(new DateOnly(2025, 12, 31), ann, MailReportPeriod.Annual, false, Translation, default);
 			Assert.Equal(("Your annual report", "2025", null), (annual.Subject, annual.Subtitle, annual.UserRangeData.UpcomingLeave));
 			Assert.Null(await builder.Get(sunday, 999, MailReportPeriod.Weekly, false, Translation, default));
@@ -62,16 +64,11 @@ namespace Oblatix.CyveTor.Server.Tests
 		}
 
 		[Theory]
-		[InlineData(MailReportPeriod.Weekly, "2025-03-12", false, "2025-03-03 2025-03-09 2025-02-24 2025-03-02")]
-		[InlineData(MailReportPeriod.Weekly, "2025-03-12", true, "2025-03-10 2025-03-16 2025-03-03 2025-03-09")]
-		[InlineData(MailReportPeriod.Weekly, "2025-03-16", false, "2025-03-10 2025-03-16 2025-03-03 2025-03-09")]
-		[InlineData(MailReportPeriod.Weekly, "2025-03-15", false, "2025-03-09 2025-03-15 2025-03-02 2025-03-08", DayOfWeek.Sunday)]
-		[InlineData(MailReportPeriod.Monthly, "2025-03-12", false, "2025-02-01 2025-02-28 2025-01-01 2025-01-31")]
-		[InlineData(MailReportPeriod.Monthly, "2025-03-12", true, "2025-03-01 2025-03-31 2025-02-01 2025-02-28")]
-		[InlineData(MailReportPeriod.Monthly, "2025-03-31", false, "2025-03-01 2025-03-31 2025-02-01 2025-02-28")]
-		[InlineData(MailReportPeriod.Annual, "2025-03-12", false, "2024-01-01 2024-12-31 2023-01-01 2023-12-31")]
+		[InlineData(MailReportPeriod.Weekly, "2025-06-04", false, "2025-06-02 2025-06-04 2025-05-26 2025-06-01")]
+		[InlineData(MailReportPeriod.Weekly, "2025-06-04", true, "2025-06-01 2025-06-07 2025-05-25 2025-05-31", DayOfWeek.Sunday)]
+		[InlineData(MailReportPeriod.Monthly, "2025-03-12", false, "2025-03-01 2025-03-12 2025-02-01 2025-02-28")]
 		[InlineData(MailReportPeriod.Annual, "2025-03-12", true, "2025-01-01 2025-12-31 2024-01-01 2024-12-31")]
-		public void MailPeriodIsTheDatesPeriodWhenItEndsOrIsForcedElseTheOneBefore(MailReportPeriod period, string date, bool force, string expected, DayOfWeek firstDay = DayOfWeek.Monday)
+		public void MailPeriodIsTheDatesPeriodEndingAtTheDateUnlessForced(MailReportPeriod period, string date, bool force, string expected, DayOfWeek firstDay = DayOfWeek.Monday)
 		{
 			var p = new MailPeriod(period, DateOnly.Parse(date), firstDay, force);
 

@@ -11,8 +11,8 @@ public enum MailReportPeriod
 }
 
 /// <summary>
-/// The periods that a summary mail compares: the current one and the one before it. The current one
-/// is the period of the date when it ends on the date or when forced, else the period before.
+/// The periods that a summary mail compares: the current one, the period that holds the date, and
+/// the whole period before it. The current one ends at the date, or at its own end when forced.
 /// </summary>
 public class MailPeriod
 {
@@ -27,9 +27,9 @@ public class MailPeriod
 		};
 		ReportPeriod = reportPeriod;
 		Current = periodOf(date);
-		if (!forceCurrentPeriod && Current.End != date)
+		if (!forceCurrentPeriod)
 		{
-			Current = periodOf(Current.Start.AddDays(-1));
+			Current = Interval.Create(Current.Start, date);
 		}
 		Previous = periodOf(Current.Start.AddDays(-1));
 	}
