@@ -116,6 +116,22 @@ namespace Oblatix.CyveTor.Server.Tests
 		}
 
 		[Fact]
+		public async Task AUserTypeAndKeyNameOneUserNotMarkedAsDeleted()
+		{
+			Trial();
+			await _users.CreateUserAsync(Source("ann@example.com", lockSecret: "lock"), default);
+			await Assert.ThrowsAsync<OperationValidationException>(() => _users.CreateUserAsync(Source("ann@example.com", lockSecret: "other"), default));
+			Assert.NotNull(await _users.UnlockUserAsync(Source("ann@example.com", "secret", "lock"), default));
+			Assert.NotNull(await _users.LockUserAsync(Source("ann@example.com", lockSecret: "again"), default));
+
+			var bob = await _users.CreateUserAsync(Source("bob@example.com", lockSecret: "lock"), default);
+			await Assert.ThrowsAsync<OperationValidationException>(() => _users.ChangeUserEmailAsync(bob.UserId, "ann@example.com", default));
+			Assert.Equal("bob@example.com", Stored(bob.UserId).UserKey);
+			await _users.DeactivateUserAsync(bob, default);
+			Assert.False((await _users.CreateUserAsync(Source("bob@example.com", lockSecret: "lock"), default)).Deleted);
+		}
+
+		[Fact]
 		public async Task ExpiredPasswordResetsAreRemoved()
 		{
 			var old = _server.AddUser("old").ForgetPassword("secret", DateTime.Now.AddDays(-2));
@@ -311,6 +327,7 @@ namespace Oblatix.CyveTor.Server.Tests
 			await windows._users.RenameDuplicateUsernames(default);
 			Assert.Equal(("ANNA_old", "anna"), (windows.Stored(other.UserId).Username, windows.Stored(anna.UserId).Username));
 
+			await windows.Db.DeleteAsync(anna.UserId, default);
 			var first = Add("S-1", "dup", @"CORP\anna");
 			var second = Add("S-2", "DUP", @"CORP\ann");
 			await windows._users.RenameDuplicateUsernamesAsync(default);

@@ -1,3 +1,4 @@
+using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Helpers.JsonDatabase;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Teams;
@@ -78,7 +79,7 @@ namespace Oblatix.CyveTor.Shared.Users
 
 		public Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken)
 		{
-			return _database.SaveAsync(user, u => u.UserId, (u, id) => { u.UserId = id; return u; }, cancellationToken);
+			return _database.SaveAsync(user, u => u.UserId, (u, id) => { u.UserId = id; return u; }, cancellationToken, items => AssertKeyIsFree(items, user));
 		}
 
 		public Task DeleteAsync(int userId, CancellationToken cancellationToken)
@@ -94,6 +95,7 @@ namespace Oblatix.CyveTor.Shared.Users
 				var missing = new List<ServerUser>();
 				foreach (var user in saved)
 				{
+					AssertKeyIsFree(items, user);
 					var index = items.FindIndex(i => i.UserId == user.UserId);
 					if (user.UserId == 0)
 					{
@@ -171,6 +173,18 @@ namespace Oblatix.CyveTor.Shared.Users
 		async Task<HashSet<int>> GetUserIdsAsync(CancellationToken cancellationToken)
 		{
 			return (await GetAsync(UserDatabaseQuery.All, cancellationToken).ConfigureAwait(false)).Select(u => u.UserId).ToHashSet();
+		}
+
+		/// <summary>
+		/// A user type and key name one user: a user, not marked as deleted, whose type and key another
+		/// such stored user has is refused.
+		/// </summary>
+		static void AssertKeyIsFree(List<ServerUser> items, ServerUser user)
+		{
+			if (!user.Deleted && items.Any(i => i.UserId != user.UserId && !i.Deleted && i.UserType == user.UserType && i.UserKey == user.UserKey))
+			{
+				throw new OperationValidationException($"Another user has the user type {user.UserType} and key {user.UserKey}.");
+			}
 		}
 
 		async Task SetTeamsAsync(ServerUser[] users, CancellationToken cancellationToken)

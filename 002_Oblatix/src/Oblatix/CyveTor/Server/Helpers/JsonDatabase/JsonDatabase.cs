@@ -45,12 +45,14 @@ namespace Oblatix.CyveTor.Server.Helpers.JsonDatabase
 		}
 
 		/// <summary>
-		/// Replaces the record with the same id, or adds it with the next free id when its id is 0.
+		/// Replaces the record with the same id, or adds it with the next free id when its id is 0;
+		/// the check, if any, sees the stored records first and may refuse the save by throwing.
 		/// </summary>
-		public Task<T> SaveAsync([NotNull] T item, [NotNull] Func<T, int> getId, [NotNull] Func<T, int, T> withId, CancellationToken cancellationToken)
+		public Task<T> SaveAsync([NotNull] T item, [NotNull] Func<T, int> getId, [NotNull] Func<T, int, T> withId, CancellationToken cancellationToken, [CanBeNull] Action<List<T>> check = null)
 		{
 			return UpdateAsync(items =>
 			{
+				check?.Invoke(items);
 				var id = getId(item);
 				if (id == 0)
 				{
