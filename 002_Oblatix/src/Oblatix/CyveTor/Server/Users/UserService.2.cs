@@ -25,6 +25,11 @@ public partial class UserService : IUserService
         return permissionsBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
     }
 
+    private bool AllowedForUser(ServerUser user, int currentUserId, ServerUserOperation operation)
+    {
+        return CanUserPerformOperationAsync(currentUserId, user, operation, CancellationToken.None).GetAwaiter().GetResult();
+    }
+
     public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken)
     {
         using var _ = Profiler.Task("UserService.ChangeUserEmailAsync");

@@ -46,7 +46,7 @@ public partial class UserService : IUserService
                 using (Profiler.Task("CreateUser"))
                 using (await _getOrCreateUserLock.LockAsync(SeatLockKey, cancellationToken).ConfigureAwait(false))
                 {
-                    // Fetching details may take up to ten seconds while the per-user lock is held.
+                    // Fetching details may take up to ten seconds while the per-user lock and the seat lock are held.
                     var userDetails = await userSource.GetUserDetailsAsync(TimeSpan.FromSeconds(10), cancellationToken);
 
                     dbServerUser = ServerUser.CreateNew(userSource.UserType, userSource.UserKey, userSource.Username ?? "", userDetails.Name ?? "");

@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Runtime.Versioning;
 using Autofac;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
@@ -12,6 +13,7 @@ using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.AsyncHelpers;
 using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Shared.ProductivityAndCategories.Settings;
+using Oblatix.CyveTor.Shared.StartupServices;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Users;
@@ -64,6 +66,21 @@ public partial class UserService(
 	private static readonly AsyncLockWithKey _getOrCreateUserLock = new(true);
 	private readonly LicenseInfoProvider _licenseReader = serviceProvider.GetRequiredService<LicenseInfoProvider>();
 
+	/// <summary>
+	/// Connections of the configured SQL storage provider.
+	/// </summary>
+	private readonly Func<DbConnection> dbFactory = serviceProvider.GetRequiredService<StorageConfigurationStartupService>().CreateConnection;
+
+	/// <summary>
+	/// The Windows users whose names the directory update wrote, by id.
+	/// </summary>
+	private Dictionary<int, string> WindowsUsers { get; } = [];
+
+	/// <summary>
+	/// Held while a new user takes a licence seat, so that no two take the last one.
+	/// </summary>
+	private const string SeatLockKey = "licence seats";
+
 	public bool CanEditUsers => true;
 
 	public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
@@ -111,6 +128,22 @@ public partial class UserService(
 
 		// Called with the changed users even when some of them failed to save.
 		await HandleDuplicateEmails(toUpdate, cancellationToken);
+	}
+
+	/// <summary>
+	/// Warns of each user whose e-mail address another user has too.
+	/// </summary>
+	private async Task HandleDuplicateEmails(IEnumerable<ServerUser> users, CancellationToken cancellationToken)
+	{
+		var allUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All, cancellationToken).ConfigureAwait(false);
+		foreach (var user in users.Where(u => !string.IsNullOrEmpty(u.Email)))
+		{
+			var others = allUsers.Where(u => u.UserId != user.UserId && string.Equals(u.Email, user.Email, StringComparison.OrdinalIgnoreCase)).Select(u => u.UserId).ToArray();
+			if (others.Length > 0)
+			{
+				_logger.LogWarning("User {UserId} has the e-mail address {Email} of users {UserIds}.", user.UserId, user.Email, others);
+			}
+		}
 	}
 
 	[SupportedOSPlatform("windows")]
