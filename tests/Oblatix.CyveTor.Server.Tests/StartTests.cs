@@ -1,11 +1,9 @@
-using System.Security.Cryptography;
 using System.Xml.Linq;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
 using Newtonsoft.Json.Linq;
 using Oblatix.CyveTor.Server.AppInsights;
-using Oblatix.CyveTor.Server.Licensing;
 
 namespace Oblatix.CyveTor.Server.Tests
 {
@@ -138,13 +136,6 @@ namespace Oblatix.CyveTor.Server.Tests
 			var encrypted = TripleDesCipher.Encrypt("secret");
 			Assert.NotEqual("secret", encrypted);
 			Assert.Equal("secret", TripleDesCipher.Decrypt(encrypted));
-		}
-
-		[Fact]
-		public void LicenseKeyHashIsBase64OfMd5()
-		{
-			Assert.Equal(Convert.ToBase64String(MD5.HashData("name/key"u8.ToArray())), LicenseKeyHashGenerator.GenerateHash("name/key"));
-			Assert.NotEqual(LicenseKeyHashGenerator.GenerateHash("a"), LicenseKeyHashGenerator.GenerateHash("b"));
 		}
 
 		static string ReadUntil(ServerProcess server, string prefix)

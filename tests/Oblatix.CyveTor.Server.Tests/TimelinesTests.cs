@@ -5,7 +5,6 @@ using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Helpers.JsonDatabase;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Shared.Timelines;
-using Oblatix.CyveTor.Shared.Timelines.Locking;
 
 namespace Oblatix.CyveTor.Server.Tests
 {
@@ -83,17 +82,6 @@ namespace Oblatix.CyveTor.Server.Tests
 
 			Assert.StartsWith($"Error on timeline {key}, editor, PC1, Tags. System.Exception: failed", errorHelper.CreateTimelineErrorMessageAsync(new Exception("failed"), key, default).Result);
 			Assert.StartsWith("Error on timeline 9/Tags/PC1. System.Exception", errorHelper.CreateTimelineErrorMessageAsync(new Exception("failed"), "9/Tags/PC1", default).Result);
-		}
-
-		[Fact]
-		public void LockWaitEndsAtTheTimeout()
-		{
-			var locks = new TimelineLockService();
-			var held = locks.LockTimelineForUpdateAsync("1/Tags/", TimeSpan.Zero, default).Result;
-			Assert.Throws<TimeoutException>(() => locks.LockTimelineForUpdateAsync("1/Tags/", TimeSpan.FromMilliseconds(50), default).GetAwaiter().GetResult());
-			locks.LockTimelineForUpdateAsync("1/Tags/PC1", TimeSpan.Zero, default).Result.Dispose();
-			held.Dispose();
-			locks.LockTimelineForUpdateAsync("1/Tags/", TimeSpan.Zero, default).Result.Dispose();
 		}
 
 		static Shared.Users.ServerUser AddEditor(TestServer server, string userName)

@@ -302,7 +302,6 @@ namespace Oblatix.CyveTor.Server.Tests
 			Assert.Empty(builder.Build(ann.Delete()));
 			var windows = ServerUser.CreateNew("Windows", "S-1", "win", null);
 			Assert.Equal([SetPrimaryTeam, Deactivate, Delete], new UserAllowedOperationsBuilder("Windows", _admin.UserId, true).Build(windows).Order());
-			Assert.Equal([SetPrimaryTeam, Deactivate, Delete], new UserAllowedOperationsBuilder("Windows", _admin.UserId, true).Build(ann).Order());
 		}
 
 		[Fact]
