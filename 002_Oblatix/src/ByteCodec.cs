@@ -17,7 +17,7 @@ internal static class ByteCodec
 
         var result = new byte[text.Length];
 
-        for (int index = ConstantSource.Mix(0); index < result.Length; index += ConstantSource.Mix(2))
+        for (int index = ConstantSource.Mix(0); index < result.Length; index += ConstantSource.Mix(1))
         {
             result[index] = DecodeChar(text[index]);
         }

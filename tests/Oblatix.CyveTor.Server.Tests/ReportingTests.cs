@@ -182,7 +182,7 @@ namespace Oblatix.CyveTor.Server.Tests
 			var summary = report.GetTeamReportSummary();
 			Assert.Equal(["u1 2 14", "u2 1 14", "u3 1 3"], summary.WorkTimeViolations.Select(v => $"{v.DisplayName} {v.Violations} {v.Difference.Seconds / 3600}"));
 			Assert.Equal(["u1 2", "u4 2", "u2 1"], summary.StartEndViolations.Select(v => $"{v.DisplayName} {v.LateArrivals}"));
-			Assert.Equal(["u2 2"], summary.MissingData.Select(m => $"{m.DisplayName} {m.Days}"));
+			Assert.Equal(["u2 1"], summary.MissingData.Select(m => $"{m.DisplayName} {m.Days}"));
 			Assert.Equal(["u1 Leave", "u3 Leave"], summary.UpcomingLeaves.Select(l => $"{l.DisplayName} {l.LeaveName}"));
 			Assert.Equal("u1 - returns on " + $"{new DateOnly(2025, 3, 12):D}", summary.UsersOnLeave.Single().Description);
 			var current = report.GetComparison().CurrentPeriod;

@@ -311,7 +311,8 @@ namespace Oblatix.CyveTor.Server.Tests
 			File.WriteAllText(file, """
 				{"users": [
 					{"securityId": "S-1", "windowsDomainName": "CORP\\anna", "username": "anna", "name": "Anna", "surname": "Novak", "email": "anna@corp.example"},
-					{"securityId": "S-2", "windowsDomainName": "CORP\\ann", "username": "ann", "name": "Ann", "surname": "Lee", "email": "anna@corp.example"}],
+					{"securityId": "S-2", "windowsDomainName": "CORP\\ann", "username": "ann", "name": "Ann", "surname": "Lee", "email": "anna@corp.example"},
+					{"securityId": "S-3", "windowsDomainName": "CORP\\kim", "username": "kim", "name": "", "surname": "Kim"}],
 				 "groups": [{"id": "G-1", "memberIds": ["S-1", "S-2"]}]}
 				""");
 			using var windows = new UsersTests(["--AuthenticationType", "Windows", "--directory-file", file]);
@@ -327,10 +328,11 @@ namespace Oblatix.CyveTor.Server.Tests
 			Assert.Equal(("ANNA_old", "anna"), (windows.Stored(other.UserId).Username, windows.Stored(anna.UserId).Username));
 
 			await windows.Db.DeleteAsync(anna.UserId, default);
+			var nameless = Add("S-3", "dup", @"CORP\kim");
 			var first = Add("S-1", "dup", @"CORP\anna");
 			var second = Add("S-2", "DUP", @"CORP\ann");
 			await windows._users.RenameDuplicateUsernamesAsync(default);
-			Assert.Equal(("ANovak", "ALee"), (windows.Stored(first.UserId).Username, windows.Stored(second.UserId).Username));
+			Assert.Equal(("Kim", "ANovak", "ALee"), (windows.Stored(nameless.UserId).Username, windows.Stored(first.UserId).Username, windows.Stored(second.UserId).Username));
 
 			await windows._users.UpdateNameFromActiveDirectory(windows.Stored(first.UserId), default);
 			Assert.Equal(("anna", "Anna Novak"), (windows.Stored(first.UserId).Username, windows.Stored(first.UserId).Name));

@@ -14,8 +14,8 @@ namespace Oblatix.CyveTor.Server.Users;
 public partial class UserService : IUserService
 {
     /// <summary>
-    /// Deletes the user's data in a fixed order and removes the user record last. Screenshot and
-    /// user-record failures are only logged.
+    /// Deletes the user's data in a fixed order and removes the user record last. Screenshot
+    /// failures are only logged.
     /// </summary>
     async Task IUserService.RemoveAllUserReferences(ServerUser user, CancellationToken cancellationToken)
     {
@@ -92,7 +92,7 @@ public partial class UserService : IUserService
             await pas.CommitAsync(cancellationToken).ConfigureAwait(false);
         }
 
-        // A failure here is logged, not thrown, so the caller is not told the record remains.
+        // A failure here is logged and thrown, so the caller is told the record remains.
         try
         {
             await _userDatabase.DeleteAsync(user.UserId, cancellationToken).ConfigureAwait(false);
@@ -100,6 +100,7 @@ public partial class UserService : IUserService
         catch (Exception exc)
         {
             _logger.LogWarning(exc, "Problem deleting a user from database (UserId={UserId})", user.UserId);
+            throw;
         }
     }
 }

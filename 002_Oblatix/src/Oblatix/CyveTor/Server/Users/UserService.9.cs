@@ -38,7 +38,7 @@ public partial class UserService: IUserService
         {
             throw new ArgumentException("UnlockUser arguments are missing.");
         }
-        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(cyveTorUser.UserType, cyveTorUser.UserKey), System.Threading.CancellationToken.None).ConfigureAwait(false);
+        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(cyveTorUser.UserType, cyveTorUser.UserKey), cancellationToken).ConfigureAwait(false);
         var dbUserOrNull = users.SingleOrDefault();
         if (dbUserOrNull == null || dbUserOrNull.LockSecret == null || !LockSecretMatches(TripleDesCipher.Decrypt(dbUserOrNull.LockSecret), cyveTorUser.LockSecret))
         {

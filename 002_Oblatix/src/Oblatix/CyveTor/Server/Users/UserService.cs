@@ -164,9 +164,8 @@ public partial class UserService(
 			}
 
 			// New username is the first letter of the directory name plus the surname, e.g. "Anna"
-			// and "Novak" give "ANovak". With a null name only the surname is used. An empty name
-			// makes the range throw.
-			var newUsername = directoryUser.Name?[..1] + directoryUser.Surname;
+			// and "Novak" give "ANovak". With a null or empty name only the surname is used.
+			var newUsername = directoryUser.Name?[..Math.Min(1, directoryUser.Name.Length)] + directoryUser.Surname;
 
 			await _userDatabase.UpdateUsernameAsync(parameter.UserId, newUsername, cancellationToken);
 		}

@@ -266,9 +266,9 @@ public class TeamReport(
 
 	private TeamReportMissingData? GetMissingData(DayWorkSummary[] memberSummaries, string displayName)
 	{
-		// Includes today, so a work day with no activity yet counts as missing. A day with zero
+		// Only days before today count, as today is still in progress. A day with zero
 		// active time or zero duration both count.
-		var allPastWorkDays = memberSummaries.Where(summary => summary.Date <= today && summary.ShouldBeAtWork).ToArray();
+		var allPastWorkDays = memberSummaries.Where(summary => summary.Date < today && summary.ShouldBeAtWork).ToArray();
 		var missingDays = allPastWorkDays.Count(static summary => summary.ActiveTime == TimeSpanSeconds.Zero || summary.DayDuration == TimeSpanSeconds.Zero);
 
 		if (missingDays == 0)

@@ -86,7 +86,7 @@ public class TeamReportReader(
 		// end, with both ends inclusive.
 		var leaves = (await _leaveService.GetAllAsync(cancellationToken)
 				.ConfigureAwait(false))
-			.Where(a => currentPeriod.Start <= a.To && includeUpcomingLeaveIntervalEnd >= a.From)
+			.Where(a => timelineFilter.UserIds.Contains(a.UserId) && currentPeriod.Start <= a.To && includeUpcomingLeaveIntervalEnd >= a.From)
 			.ToArray();
 
 		// Productivity data is only requested when the current period has started by the activity
