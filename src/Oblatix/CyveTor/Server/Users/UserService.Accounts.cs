@@ -89,8 +89,7 @@ public partial class UserService : IUserService
             serverUser = serverUser.Archive();
         }
 
-        var saved = await _userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
-        return saved;
+        return await _userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<ServerUser?> DeactivateUserAsync(ServerUser serverUser, CancellationToken cancellationToken)
@@ -106,7 +105,6 @@ public partial class UserService : IUserService
         }
             
         var deactivatedUser = user.Deactivate();
-        var saved = await _userDatabase.SaveAsync(deactivatedUser, cancellationToken).ConfigureAwait(false);
-        return saved;
+        return await _userDatabase.SaveAsync(deactivatedUser, cancellationToken).ConfigureAwait(false);
     }
 }

@@ -70,8 +70,7 @@ public partial class UserService : IUserService
             // stored on creation, so a null does not cause a save on every sign-in.
             if (dbServerUser.Username != (userSource.Username ?? ""))
             {
-                var saveUserResult = await _userDatabase.SaveAsync(dbServerUser.Update(userSource.Username ?? "", dbServerUser.Name, dbServerUser.UserKey), cancellationToken).ConfigureAwait(false);
-                dbServerUser = saveUserResult;
+                dbServerUser = await _userDatabase.SaveAsync(dbServerUser.Update(userSource.Username ?? "", dbServerUser.Name, dbServerUser.UserKey), cancellationToken).ConfigureAwait(false);
             }
 
             return new GetOrCreateUserResult(dbServerUser, true);

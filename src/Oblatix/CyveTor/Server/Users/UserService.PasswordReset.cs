@@ -69,8 +69,7 @@ public partial class UserService : IUserService
         var token = TripleDesCipher.Encrypt(cyveTorUser.Token);
         var cookieSecret = TripleDesCipher.Encrypt(cyveTorUser.CookieSecret);
         var updatedUser = existingUser.ResetPassword(passwordHash, token, cookieSecret);
-        var user = await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
-        return user;
+        return await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<ServerUser?> ResetPasswordHardAsync(CyveTorUser cyveTorUser, CancellationToken cancellationToken)
@@ -95,7 +94,6 @@ public partial class UserService : IUserService
         var token = TripleDesCipher.Encrypt(cyveTorUser.Token);
         var cookieSecret = TripleDesCipher.Encrypt(cyveTorUser.CookieSecret);
         var updatedUser = existingUser.ResetPasswordHard(passwordHash, token, cookieSecret);
-        var user = await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
-        return user;
+        return await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
     }
 }

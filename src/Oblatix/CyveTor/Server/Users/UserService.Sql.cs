@@ -248,8 +248,7 @@ WHERE
 
         public async Task<bool> CheckAllowedOperationsAsync(ServerUser user, int currentUserId, ServerUserOperation serverUserOperation, CancellationToken cancellationToken = default)
         {
-            var allowed = AllowedForUser(user, currentUserId, serverUserOperation);
-            return allowed;
+            return AllowedForUser(user, currentUserId, serverUserOperation);
         }
     }
 }

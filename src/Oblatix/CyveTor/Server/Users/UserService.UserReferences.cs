@@ -31,8 +31,8 @@ public partial class UserService : IUserService
             await _notificationService.DeleteAllForUser(user.UserId, cancellationToken);
 
             var annualLeaveEvents = await _annualLeaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
-            var userAnnualLeaveIds = annualLeaveEvents.Where(al => al.UserId == user.UserId).ToArray();
-            foreach (var annualLeave in userAnnualLeaveIds)
+            var userAnnualLeaves = annualLeaveEvents.Where(al => al.UserId == user.UserId).ToArray();
+            foreach (var annualLeave in userAnnualLeaves)
             {
                 // Passes CancellationToken.None, so the loop is not cancelled between deletions
                 // once it starts.
@@ -87,9 +87,9 @@ public partial class UserService : IUserService
         // once.
         if (!_multitenancySettings.Enabled)
         {
-            using var pas = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
-            pas.DeleteRange(a => a.UserId == user.UserId);
-            await pas.CommitAsync(cancellationToken).ConfigureAwait(false);
+            using var assignmentUpdater = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
+            assignmentUpdater.DeleteRange(a => a.UserId == user.UserId);
+            await assignmentUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);
         }
 
         // A failure here is logged and thrown, so the caller is told the record remains.

@@ -157,7 +157,7 @@ public partial class UserService(
 
 		foreach (var parameter in duplicateParameters)
 		{
-			var directoryUser = _windowsUserFinder.FindWindowsUserByDomainName(parameter.WindowsDomain);
+			var directoryUser = _windowsUserFinder.FindWindowsUserByDomainName(parameter.WindowsDomainName);
 			if (directoryUser is null)
 			{
 				continue;
@@ -185,7 +185,7 @@ public partial class UserService(
 
 	public async Task<ServerUser?> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
 	{
-		var user = (ServerUser?)await _userDatabase.GetUserAsync(userId, cancellationToken);
+		var user = await _userDatabase.GetUserAsync(userId, cancellationToken);
 
 		if (user is null) return null;
 

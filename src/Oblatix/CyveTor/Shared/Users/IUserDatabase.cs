@@ -49,7 +49,7 @@ namespace Oblatix.CyveTor.Shared.Users
 		Task DeleteAllReferencesToDeletedUser(CancellationToken cancellationToken);
 	}
 
-	public record DuplicateUsernameParameter(int UserId, string WindowsDomain);
+	public record DuplicateUsernameParameter(int UserId, string WindowsDomainName);
 
 	public class UserDatabase : IUserDatabase
 	{
