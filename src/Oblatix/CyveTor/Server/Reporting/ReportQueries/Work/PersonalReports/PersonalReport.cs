@@ -132,14 +132,14 @@ public class PersonalReport
             .Select(ToUntaggedTimeDay)
             .ToArray();
 
-        PersonalReportUntaggedTimeDay ToUntaggedTimeDay(DayWorkSummary a)
+        PersonalReportUntaggedTimeDay ToUntaggedTimeDay(DayWorkSummary day)
         {
-            var dayInfo = DayWorkTypeInfoModel.CreateFromSingleDay(a.WorkFreeDay, a.AdditionalWorkDay, a.IsWeekend);
+            var dayInfo = DayWorkTypeInfoModel.CreateFromSingleDay(day.WorkFreeDay, day.AdditionalWorkDay, day.IsWeekend);
 
             return new PersonalReportUntaggedTimeDay(
-                a.Date,
-                a.ComputerUsageDayDuration,
-                a.UntaggedTime,
+                day.Date,
+                day.ComputerUsageDayDuration,
+                day.UntaggedTime,
                 new DayWorkTypeInfoViewModel(dayInfo.Type.ToDayWorkTypeModel(), dayInfo.Name));
         }
 
@@ -204,27 +204,27 @@ public class PersonalReport
         // Productivity is the productive share of tracked minutes as a whole percent: 90
         // productive of 120 tracked minutes gives 75. No tracked time gives 0 instead of dividing
         // by zero.
-        var sumTodayMinutes = today.Sum(a => (int)a.TotalTime);
-        var todayProductivity = sumTodayMinutes == 0
+        var sumTodaySeconds = today.Sum(a => (int)a.TotalTime);
+        var todayProductivity = sumTodaySeconds == 0
             ? 0
-            : Convert.ToInt32(today.SumProductivityTimes(static (a, _) => a) * 100m / sumTodayMinutes);
+            : Convert.ToInt32(today.SumProductivityTimes(static (a, _) => a) * 100m / sumTodaySeconds);
 
-        // When there is no earlier work day, or it has no tracked time, yesterday's figure is
-        // reported as 0.
+        // When there is no earlier work day, or it has no tracked time, the previous work day's
+        // figure is reported as 0.
         if (previousWorkDay == null)
             return new PersonalReportTodayProductivity(todayProductivity, 0);
 
-        var yesterday = _productivityTimes
+        var previousWorkDayTimes = _productivityTimes
             .Where(a => a.Date ==  previousWorkDay)
             .ToArray();
 
-        var sumYesterdayMinutes = yesterday.Sum(a => (int)a.TotalTime);
-        if (sumYesterdayMinutes == 0)
+        var sumPreviousWorkDaySeconds = previousWorkDayTimes.Sum(a => (int)a.TotalTime);
+        if (sumPreviousWorkDaySeconds == 0)
             return new PersonalReportTodayProductivity(todayProductivity, 0);
 
-        var yesterdayProductivity = Convert.ToInt32(yesterday.SumProductivityTimes(static (a, _) => a) * 100m / sumYesterdayMinutes);
+        var previousWorkDayProductivity = Convert.ToInt32(previousWorkDayTimes.SumProductivityTimes(static (a, _) => a) * 100m / sumPreviousWorkDaySeconds);
 
-        return new PersonalReportTodayProductivity(todayProductivity, yesterdayProductivity);
+        return new PersonalReportTodayProductivity(todayProductivity, previousWorkDayProductivity);
     }
 
     public PersonalReportWeekMonthOvertimeBalance GetWeekMonthOvertimeBalance()
@@ -241,18 +241,18 @@ public class PersonalReport
         return new PersonalReportWeekMonthOvertimeBalance(week, month);
     }
 
-    private (string FormattedProductivity, int? Value) GetProductivity(Interval<DateOnly> range)
+    private (string MostProductive, int? Value) GetProductivity(Interval<DateOnly> range)
     {
         var current = _productivityTimes
             .Where(a => a.Date >= range.Start && a.Date <= range.End)
             .ToArray();
 
-        var allProductivityMinutes = current.Sum(a => (int)a.TotalTime);
+        var allProductivitySeconds = current.Sum(a => (int)a.TotalTime);
         // No productivity data in the range yields a null text and a null value.
-        if (allProductivityMinutes == 0)
+        if (allProductivitySeconds == 0)
             return default;
 
-        var productivity = Convert.ToInt32(current.SumProductivityTimes((a, _) => a) * 100m / allProductivityMinutes);
+        var productivity = Convert.ToInt32(current.SumProductivityTimes((a, _) => a) * 100m / allProductivitySeconds);
         var productiveProductivityTypeName = _productivityTypeNames.FirstOrDefault(a => a.ProductivityType == ProductivityType.Productive)?.Name ?? string.Empty;
         var productivityByHour = ProductivityByHourModel.Create(_productivityTypeNames, current, _workSettings.DayStartShift);
         
@@ -277,11 +277,11 @@ public class PersonalReport
         var from = ((TimeOnly)mostProductiveTime).ToString(hourFormat);
         var to = ((TimeOnly)mostProductiveTime.AddHours(1)).ToString(hourFormat);
         
-        var formattedProductivity = _translation.Translate("myDashboard.mostProductiveBetween")
+        var mostProductive = _translation.Translate("myDashboard.mostProductiveBetween")
             .Replace("{from}", from)
             .Replace("{to}", to);
 
-        return (formattedProductivity, productivity);
+        return (mostProductive, productivity);
     }
     
     private PersonalReportComparisonRange GetComparisonDataForRange(Interval<DateOnly> range)
@@ -294,11 +294,11 @@ public class PersonalReport
 
         // Active time is measured against the sum of day durations, not against expected work
         // time. A range whose durations sum to zero reports 0 percent.
-        var totalExpectedTime = rangeDaySummaries.Sum(a => (decimal)a.DayDuration.TotalHours);
+        var totalDayDurationHours = rangeDaySummaries.Sum(a => (decimal)a.DayDuration.TotalHours);
 
-        var activeTimePercent = totalExpectedTime == decimal.Zero
+        var activeTimePercent = totalDayDurationHours == decimal.Zero
             ? 0
-            : Convert.ToInt32((decimal)rangeDaySummaries.Sum(a => a.ActiveTime).TotalHours * 100 / totalExpectedTime);
+            : Convert.ToInt32((decimal)rangeDaySummaries.Sum(a => a.ActiveTime).TotalHours * 100 / totalDayDurationHours);
 
         var workplacesForSpan = _dayWorkplaceSummaries.Where(a => a.Date >= range.Start && a.Date <= range.End).ToArray();
         // Days without office or remote data contribute nothing to the sums. The split is the
@@ -428,19 +428,19 @@ public class PersonalReport
             goalAchieved);
     }
 
-    private PersonalReportWorkHistoryDay ToWorkHistoryDay(DayWorkSummary a, DateOnly? firstActiveDate, DateOnly today)
+    private PersonalReportWorkHistoryDay ToWorkHistoryDay(DayWorkSummary day, DateOnly? firstActiveDate, DateOnly today)
     {
-        var dayInfo = DayWorkTypeInfoModel.CreateFromSingleDay(a.WorkFreeDay, a.AdditionalWorkDay, a.IsWeekend);
+        var dayInfo = DayWorkTypeInfoModel.CreateFromSingleDay(day.WorkFreeDay, day.AdditionalWorkDay, day.IsWeekend);
 
         return new PersonalReportWorkHistoryDay(
-            a.Date,
+            day.Date,
             new DayWorkTypeInfoViewModel(dayInfo.Type.ToDayWorkTypeModel(), dayInfo.Name),
-            a.WorkTime,
-            a.ExpectedWorkTime,
-            a.Overtime,
-            firstActiveDate != null && a.Date < firstActiveDate,
-            LeaveTypeWithTranslatedName.Create(a.LeaveType),
-            ToWorkHistoryType(a, today));
+            day.WorkTime,
+            day.ExpectedWorkTime,
+            day.Overtime,
+            firstActiveDate != null && day.Date < firstActiveDate,
+            LeaveTypeWithTranslatedName.Create(day.LeaveType),
+            ToWorkHistoryType(day, today));
     }
 
     /// <summary>
@@ -448,27 +448,27 @@ public class PersonalReport
     /// even if it is in the future, and a future day is NoStatus before the first-activity check
     /// runs.
     /// </summary>
-    private PersonalReportWorkHistoryType ToWorkHistoryType(DayWorkSummary a, DateOnly today)
+    private PersonalReportWorkHistoryType ToWorkHistoryType(DayWorkSummary day, DateOnly today)
     {
         /* The order is important. */
-        if (a.LeaveType != null)
+        if (day.LeaveType != null)
             return PersonalReportWorkHistoryType.Leave;
-        if (a.Date > today)
+        if (day.Date > today)
             return PersonalReportWorkHistoryType.NoStatus;
-        if (!a.IsAfterFirstActivityTime)
+        if (!day.IsAfterFirstActivityTime)
             return PersonalReportWorkHistoryType.NotInsideFirstActiveTime;
 
         // An explicit additional work day skips the weekend and work-free shortcut and is judged
         // on overtime like a regular work day.
-        if (a.AdditionalWorkDay == null)
+        if (day.AdditionalWorkDay == null)
         {
-            var isSpecialWorkDay = a.IsWeekend || a.IsWorkFreeDay;
+            var isSpecialWorkDay = day.IsWeekend || day.IsWorkFreeDay;
 
             if (isSpecialWorkDay)
             {
                 // On a weekend or work-free day any work time counts as achieved, since nothing is
                 // expected; zero work is NoStatus, not Unknown.
-                var workTimeAchieved = a.WorkTime > TimeSpanSeconds.Zero;
+                var workTimeAchieved = day.WorkTime > TimeSpanSeconds.Zero;
 
                 return workTimeAchieved
                     ? PersonalReportWorkHistoryType.ExpectedWorktimeAchieved
@@ -476,16 +476,16 @@ public class PersonalReport
             }
         }
 
-        if (a.ShouldBeAtWork)
+        if (day.ShouldBeAtWork)
         {
             // A required day with no work time at all is Unknown rather than NotAchieved.
-            if (a.WorkTime == TimeSpanSeconds.Zero)
+            if (day.WorkTime == TimeSpanSeconds.Zero)
                 return PersonalReportWorkHistoryType.Unknown;
 
-            if (a.Overtime >= TimeSpanSeconds.Zero)
+            if (day.Overtime >= TimeSpanSeconds.Zero)
                 return PersonalReportWorkHistoryType.ExpectedWorktimeAchieved;
 
-            if (a.Overtime < TimeSpanSeconds.Zero)
+            if (day.Overtime < TimeSpanSeconds.Zero)
                 return PersonalReportWorkHistoryType.ExpectedWorktimeNotAchieved;
         }
 

@@ -53,7 +53,7 @@ public class TeamReport(
 		var periodTotalTimeInSeconds = periodProductivityTimes?.Sum(static time => (int)time.TotalTime) ?? 0;
 		// Share of productive seconds in the period as a whole percent, e.g. 5400 productive of
 		// 7200 total gives 75. A zero total yields 0 instead of dividing by zero.
-		var productiveTime = periodTotalTimeInSeconds == 0
+		var productivityPct = periodTotalTimeInSeconds == 0
 			? 0
 			: Convert.ToInt32((long)periodProductivityTimes.MustNotBeNull(nameof(periodProductivityTimes)).SumProductivityTimes<TimeSpanSeconds>(static (productive, _) => productive) * 100.0M / periodTotalTimeInSeconds);
 
@@ -93,7 +93,7 @@ public class TeamReport(
 
 		// The flag is true only when past days expect some work time, letting the UI hide the
 		// work-time comparison otherwise.
-		return new TeamReportPeriodicalComparisonPeriod(workDays, productiveTime, overtime, expectedWorkDays, workTime, expectedWorkTime, expectedWorkTime > TimeSpanMinutes.Zero, periodWorkplace, percent);
+		return new TeamReportPeriodicalComparisonPeriod(workDays, productivityPct, overtime, expectedWorkDays, workTime, expectedWorkTime, expectedWorkTime > TimeSpanMinutes.Zero, periodWorkplace, percent);
 	}
 
 	public TeamRangeReportSummary GetTeamReportSummary()
@@ -131,7 +131,7 @@ public class TeamReport(
 				teamReportStartEndViolations.Add(sev);
 			}
 
-			var uol = GetUsersOnLeave(daySummaries, userId, displayName);
+			var uol = GetUserOnLeave(daySummaries, userId, displayName);
 			if (uol != null)
 			{
 				teamReportUserOnLeaves.Add(uol);
@@ -248,7 +248,7 @@ public class TeamReport(
 		return new TeamReportStartEndViolations(displayName, lateArrivals, earlyLeaves);
 	}
 
-	private TeamReportUserOnLeave? GetUsersOnLeave(DayWorkSummary[] memberSummaries, int userId, string displayName)
+	private TeamReportUserOnLeave? GetUserOnLeave(DayWorkSummary[] memberSummaries, int userId, string displayName)
 	{
 		var todayDayWorkSummary = memberSummaries.SingleOrDefault(summary => summary.Date == today);
 		if (todayDayWorkSummary?.LeaveType == null)
