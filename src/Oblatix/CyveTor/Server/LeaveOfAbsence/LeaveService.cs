@@ -52,15 +52,13 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence
         public async Task<Leave> GetAsync(int leaveId,
             CancellationToken cancellationToken = default)
         {
-            var project = await _leaveDatabase.GetAsync(leaveId, cancellationToken).ConfigureAwait(false);
-            return project;
+            return await _leaveDatabase.GetAsync(leaveId, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<Leave[]> GetAllAsync(
             CancellationToken cancellationToken = default)
         {
-            var projects = await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
-            return projects;
+            return await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<Leave[]> GetAsync(LeaveQuery query,
@@ -157,9 +155,9 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence
             {
                 // An overlap returns null instead of throwing, and then no notification is sent;
                 // callers must handle a null leave.
-                var existsleave = await LeaveForDaysExists(leave, cancellationToken).ConfigureAwait(false);
+                var leaveExists = await LeaveForDaysExists(leave, cancellationToken).ConfigureAwait(false);
 
-                if (existsleave)
+                if (leaveExists)
                 {
                     return null;
                 }
@@ -192,9 +190,9 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence
 
                 // The overlap check excludes the leave's own id, so moving an existing leave
                 // within its own dates does not count as a clash with itself.
-                var existsleave = await LeaveForDaysExists(updatedLeave, cancellationToken).ConfigureAwait(false);
+                var leaveExists = await LeaveForDaysExists(updatedLeave, cancellationToken).ConfigureAwait(false);
 
-                if (existsleave)
+                if (leaveExists)
                 {
                     return null;
                 }
@@ -227,12 +225,10 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence
             RandomSequence timestamp,
             CancellationToken cancellationToken = default)
         {
-            var leave = await ExecuteLeaveOperationAsync(
+            return await ExecuteLeaveOperationAsync(
                 leaveId, timestamp, LeaveOperation.CancelDelete,
                 newApprovalStatus: LeaveApprovalStatus.Approved, newApproverId: null,
                 cancellationToken).ConfigureAwait(false);
-
-            return leave;
         }
 
         public async Task ApproveAsync(int leaveId,
@@ -312,19 +308,18 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence
         {
             _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditTeams);
             var leaves = await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
-            var userLeaves = leaves.Where(l => userId == l.UserId).Select(l => l.Id).ToArray();
+            var userLeaveIds = leaves.Where(l => userId == l.UserId).Select(l => l.Id).ToArray();
 
-            foreach (var leave in userLeaves)
+            foreach (var leaveId in userLeaveIds)
             {
-                await _leaveDatabase.DeleteAsync(leave, cancellationToken).ConfigureAwait(false);
+                await _leaveDatabase.DeleteAsync(leaveId, cancellationToken).ConfigureAwait(false);
             }
         }
 
         public async Task<IReadOnlySet<LeaveOperation>> GetAllowedOperationsAsync(
             Leave leave, CancellationToken cancellationToken = default)
         {
-            var allowedOperations = await GetAllowedOperationsAsync(leave, leave.UserId, cancellationToken).ConfigureAwait(false);
-            return allowedOperations;
+            return await GetAllowedOperationsAsync(leave, leave.UserId, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<IReadOnlyDictionary<int, IReadOnlySet<LeaveOperation>>>
@@ -394,13 +389,12 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence
                 else
                 {
                     // Ensure save is not cancelled
-                    var savedLeave = await _leaveDatabase.SaveAsync(
+                    return await _leaveDatabase.SaveAsync(
                         leave with { 
                             ApproverId = newApproverId ?? leave.ApproverId, 
                             ApprovalStatus = newApprovalStatus.Value
                         },
                         CancellationToken.None).ConfigureAwait(false);
-                    return savedLeave;
                 }
             }
         }
@@ -448,13 +442,13 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence
 
         private async Task<bool> LeaveForDaysExists(Leave leave, CancellationToken cancellationToken)
         {
-            var leavesInMonth = await GetAsync(new LeaveQuery([leave.UserId], leave.From, leave.To, OnlyApproved: false),
+            var overlappingLeaves = await GetAsync(new LeaveQuery([leave.UserId], leave.From, leave.To, OnlyApproved: false),
                 cancellationToken).ConfigureAwait(false);
 
             // Any other leave of the user that touches the range counts, whatever its status or
             // type, because OnlyApproved is false. Ranges are inclusive at both ends: leave to the
             // 5th and leave from the 5th overlap.
-            return leavesInMonth.Any(l => l.Id != leave.Id);
+            return overlappingLeaves.Any(l => l.Id != leave.Id);
         }
 
         private async Task<LeaveLock> LockLeaveForUpdateAsync(int leaveId, RandomSequence timestamp,

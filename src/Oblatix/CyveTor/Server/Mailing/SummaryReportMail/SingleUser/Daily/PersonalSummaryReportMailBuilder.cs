@@ -54,15 +54,15 @@ public class PersonalSummaryReportMailBuilder
         if (personalReport == null)
             return null;
 
-        var managerComparison = personalReport.GetComparisonData();
+        var comparisonData = personalReport.GetComparisonData();
 
         // Leave is included only for the periods ReportMailLeaveHelper allows; otherwise
         // upcomingLeave stays null.
         var upcomingLeave = ReportMailLeaveHelper.IncludeLeaveInReport(mailPeriod.ReportPeriod) ? PersonalReportMailLeaveModel.Create(personalReport.GetUpcomingUserLeave()) : null;
-        var mailComparison = PersonalReportMailComparisonModel.Create(managerComparison, snapshot.GetWorkplaceEnabled(), productivityAssignments.IsProductivityDefined, translation);
+        var mailComparison = PersonalReportMailComparisonModel.Create(comparisonData, snapshot.GetWorkplaceEnabled(), productivityAssignments.IsProductivityDefined, translation);
         var boundaryTimesViolations = PersonalReportStartEndViolationsModel.Create(personalReport.GetStartEndViolations(), translation);
         var categoriesComparison = personalReport.GetCategoriesComparison();
-        var personalReportWorkStatus = PersonalReportWorkStatusModel.Create(managerComparison.CurrentComparisonRange.WorkStatus, managerComparison.PreviousComparisonRange.WorkStatus);
+        var personalReportWorkStatus = PersonalReportWorkStatusModel.Create(comparisonData.CurrentComparisonRange.WorkStatus, comparisonData.PreviousComparisonRange.WorkStatus);
         var workTimeViolations = PersonalReportWorkTimeViolationsModel.Create(personalReport.GetWorkTimeViolations(), snapshot.GetDisplayDecimalSeparator());
         // Categories stay null when the report has no category comparison.
         var categories = categoriesComparison == null ? null : PersonalReportReportMailCategoriesModel.Create(categoriesComparison);
@@ -127,9 +127,7 @@ public class PersonalSummaryReportMailBuilder
         string? categoriesUrl = GetCategoriesUrl(currentInterval, userId);
         string? totalHoursUrl = GetTotalHoursUrl(currentInterval, userId);
 
-        var urls = new PersonalReportMailUrlsModel(leaveUrl, startEndUrl, overtimeUrl, attendanceUrl, workplacesUrl, productivityUrl, activeTimeUrl, categoriesUrl, totalHoursUrl);
-
-        return urls;
+        return new PersonalReportMailUrlsModel(leaveUrl, startEndUrl, overtimeUrl, attendanceUrl, workplacesUrl, productivityUrl, activeTimeUrl, categoriesUrl, totalHoursUrl);
     }
 
     private string GetUrl(string pageRoute, Interval<DateOnly> currentInterval, int userId)
