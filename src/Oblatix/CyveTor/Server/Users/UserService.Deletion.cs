@@ -84,7 +84,7 @@ namespace Oblatix.CyveTor.Server.Users
                 .ConfigureAwait(false);
 
             var userTimelines = timelines
-                .Where(item => TimelineStructure.GetId(item.TimelineKey) == userId);
+                .Where(item => TimelineStructure.GetOwnerId(item.TimelineKey) == userId);
 
             foreach (var timeline in userTimelines)
             {

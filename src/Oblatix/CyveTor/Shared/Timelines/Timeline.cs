@@ -61,7 +61,7 @@ namespace Oblatix.CyveTor.Shared.Timelines
 			return ownerId + "/" + schema.Type.Name + "/" + deviceName;
 		}
 
-		public static int GetId([NotNull] string timelineKey)
+		public static int GetOwnerId([NotNull] string timelineKey)
 		{
 			return int.Parse(timelineKey.Substring(0, timelineKey.IndexOf('/')));
 		}

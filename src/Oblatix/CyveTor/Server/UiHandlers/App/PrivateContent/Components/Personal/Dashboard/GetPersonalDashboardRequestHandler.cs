@@ -28,13 +28,13 @@ public class GetPersonalDashboardRequestHandler : IRequestHandler<GetPersonalDas
         // The user's FirstDayOfWeek setting decides where the week used by the today section
         // begins.
         var settings = await _settingsReader.GetAsync(_userAccessor.User.UserId, cancellationToken).ConfigureAwait(false);
-        var monthlyComparisonIntervals = PersonalDashboardMonthlyComparisonModel.GetDataDateInterval(request.Date);
+        var monthlyComparisonInterval = PersonalDashboardMonthlyComparisonModel.GetDataDateInterval(request.Date);
         // The four section intervals are merged with GetSpan so that a single report read can
         // serve every section.
-        var dataDateIntervals = new[]
+        var dataDateInterval = new[]
         {
             PersonalDashboardTodayModel.GetDataDateInterval(request.Date, settings.FirstDayOfWeek),
-            monthlyComparisonIntervals,
+            monthlyComparisonInterval,
             PersonalDashboardUntaggedTimeModel.GetDataDateInterval(request.Date),
             PersonalDashboardWorkHistoryModel.GetDataDateInterval(request.Date)
         }.GetSpan();
@@ -46,7 +46,7 @@ public class GetPersonalDashboardRequestHandler : IRequestHandler<GetPersonalDas
                 request.Date,
                 new Interval<DateOnly>(request.Date.MonthStart(), request.Date),
                 new Interval<DateOnly>(request.Date.AddMonths(-1).MonthStart(), request.Date.AddMonths(-1).MonthEnd()),
-                dataDateIntervals,
+                dataDateInterval,
                 cancellationToken)
             .ConfigureAwait(false);
         
@@ -55,14 +55,14 @@ public class GetPersonalDashboardRequestHandler : IRequestHandler<GetPersonalDas
             return GetPersonalDashboardResponse.Empty;
         
         var upcomingUserLeave = report.GetUpcomingUserLeave();
-        var todayWorkTimeModel = report.GetTodayDaySummary();
+        var todayDaySummary = report.GetTodayDaySummary();
         var todayProductivity = report.GetTodayProductivity();
         var weekMonthOvertimeBalance = report.GetWeekMonthOvertimeBalance();
 
         // Productivity and leave become null when the report has none. The overtime balance is
         // always built.
         var todayModel = new PersonalDashboardTodayModel(
-            PersonalDashboardTodayWorkTimeModel.Create(todayWorkTimeModel),
+            PersonalDashboardTodayWorkTimeModel.Create(todayDaySummary),
             todayProductivity == null
                 ? null
                 : new PersonalDashboardTodayProductivityModel(todayProductivity.ProductivityPctToday, todayProductivity.ProductivityPctPreviousWorkDay),
