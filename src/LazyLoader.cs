@@ -1,5 +1,5 @@
 /// <summary>
-/// Registered as a server-wide singleton; the sources call none of its members.
+/// Registered as a server-wide singleton; nothing calls its members.
 /// </summary>
 internal class LazyLoader
 {

@@ -22,8 +22,7 @@ internal static class TripleDesCipher
 		using var cryptoTransform = tripleDesCryptoService.CreateEncryptor(_key(), _vector());
 
 		var buffer = Encoding.UTF8.GetBytes(s);
-		byte[] encoded;
-		return Convert.ToBase64String(encoded = cryptoTransform.TransformFinalBlock(buffer, 0, buffer.Length));
+		return Convert.ToBase64String(cryptoTransform.TransformFinalBlock(buffer, 0, buffer.Length));
 	}
 	[NotNull]
 	internal static string Decrypt([NotNull] string s)
@@ -33,8 +32,7 @@ internal static class TripleDesCipher
 		using var cryptoTransform = tripleDesCryptoService.CreateDecryptor(_key(), _vector());
 
 		var buffer = Convert.FromBase64String(s);
-		byte[] decoded;
-		return Encoding.UTF8.GetString(decoded = cryptoTransform.TransformFinalBlock(buffer, 0, buffer.Length));
+		return Encoding.UTF8.GetString(cryptoTransform.TransformFinalBlock(buffer, 0, buffer.Length));
 	}
 	static void GuardVersion()
 	{

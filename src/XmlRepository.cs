@@ -103,7 +103,6 @@ internal class FileXmlKeyRepository : IXmlRepository
     return keysDir.EnumerateFileSystemInfos("*.xml", SearchOption.TopDirectoryOnly)
                   .Select(LoadElement)
                   .Where(it => it != null)
-                  .Cast<XElement>()
                   .ToArray();
   }
 

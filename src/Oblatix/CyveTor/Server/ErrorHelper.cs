@@ -16,19 +16,19 @@ namespace Oblatix.CyveTor.Server
 			_userDatabase = userDatabase;
 		}
 		[ItemNotNull]
-		async Task<Tuple<string, string, string, string>> CreateTimelineAsync([NotNull] string timelineKey, CancellationToken cancellationToken)
+		async Task<Tuple<string, string, string, string>> GetTimelineDescriptionAsync([NotNull] string timelineKey, CancellationToken cancellationToken)
 		{
 			try
 			{
-				var t = await _timelineService.GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
-				if (t == null)
+				var timeline = await _timelineService.GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+				if (timeline == null)
 				{
 					return null;
 				}
 
-				var u = await _userDatabase.GetUsersAsync(cancellationToken, t.OwnerId).ConfigureAwait(false);
-				var user = u.SingleOrDefault();
-				return Tuple.Create(timelineKey, user == null ? "" : user.DisplayName, t.GetDeviceDisplayName(), t.Schema.Type.Name);
+				var users = await _userDatabase.GetUsersAsync(cancellationToken, timeline.OwnerId).ConfigureAwait(false);
+				var user = users.SingleOrDefault();
+				return Tuple.Create(timelineKey, user == null ? "" : user.DisplayName, timeline.GetDeviceDisplayName(), timeline.Schema.Type.Name);
 			}
 			catch (Exception e)
 			{
@@ -40,14 +40,14 @@ namespace Oblatix.CyveTor.Server
 		[ItemNotNull]
 		public async Task<string> CreateTimelineErrorMessageAsync([NotNull] Exception ex, string timelineKey, CancellationToken cancellationToken)
 		{
-			var timeline = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
-			if (timeline == null)
+			var description = await GetTimelineDescriptionAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+			if (description == null)
 			{
 				return $"Error on timeline {timelineKey}. {ex}";
 			}
 			else
 			{
-				return $"Error on timeline {timeline.Item1}, {timeline.Item2}, {timeline.Item3}, {timeline.Item4}. {ex}";
+				return $"Error on timeline {description.Item1}, {description.Item2}, {description.Item3}, {description.Item4}. {ex}";
 			}
 		}
 

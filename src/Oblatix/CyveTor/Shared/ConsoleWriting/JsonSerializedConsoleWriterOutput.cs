@@ -13,18 +13,18 @@ namespace Oblatix.CyveTor.Shared.ConsoleWriting
 		{
 			lock (_syncRoot)
 			{
-				var e = true;
+				var isWritten = true;
 				switch (entryType)
 				{
 					case ConsoleWriterEntryType.Info:
 					case ConsoleWriterEntryType.Error:
-						e = true;
+						isWritten = true;
 						break;
 					default:
-						e = false;
+						isWritten = false;
 						break;
 				}
-				if (!e)
+				if (!isWritten)
 				{
 					return;
 				}
